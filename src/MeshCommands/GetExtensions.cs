@@ -9,7 +9,6 @@ using Rhino.Geometry.Intersect;
 using Rhino;
 using Rhino.Input;
 using Rhino.Commands;
-using Rhino.PersistentSettings;
 using Rhino.UI;
 
 namespace MeshCommands
@@ -136,7 +135,7 @@ namespace MeshCommands
 
 
 
-        public static void AppendToleranceOptions(GetObject go)
+        public static void AppendToleranceOptions(this GetObject go)
         {
             CurrentToleranceResultIndex = go.AddOptionList(
                 Localization.LocalizeCommandOptionName("Tolerance", 23),
@@ -148,7 +147,7 @@ namespace MeshCommands
                 },
                 CurrentToleranceListValue);
         }
-        public static void AppendCoplanarOptions(GetObject go, bool resultCanBeMesh)
+        public static void AppendCoplanarOptions(this GetObject go, bool resultCanBeMesh)
         {
             CurrentCoplanarResultCanBeMesh = resultCanBeMesh;
             
@@ -183,7 +182,7 @@ namespace MeshCommands
             set => MeshCommandsPlugIn.Instance?.Settings.SetBool(MarkOpenCutsSettingKey, value);
         }
 
-        public static void AppendMarkOpenCutsOption(GetObject go)
+        public static void AppendMarkOpenCutsOption(this GetObject go)
         {
             MarkOpenCutsOptionObject = new OptionToggle(MarkOpenCutsIsOn,
                 Localization.LocalizeCommandOptionValue("No", 78),
@@ -197,7 +196,7 @@ namespace MeshCommands
         /// Reads the Mark option's (persisted) state if the option selected last was the mark
         /// toggle; returns whether it was.
         /// </summary>
-        public static bool CheckMarkOpenCuts(GetObject go)
+        public static bool CheckMarkOpenCuts(this GetObject go)
         {
             if (MarkOpenCutsIndex < 0 || go.OptionIndex() != MarkOpenCutsIndex)
             {
@@ -210,7 +209,7 @@ namespace MeshCommands
         /// <summary>
         /// Puts a point, selected, at every open end recorded on the boolean results.
         /// </summary>
-        public static void MarkOpenCutEnds(RhinoDoc doc, IReadOnlyCollection<Point3d> ends)
+        public static void MarkOpenCutEnds(this RhinoDoc doc, IReadOnlyCollection<Point3d> ends)
         {
             foreach (Point3d pt in ends)
             {
@@ -226,7 +225,7 @@ namespace MeshCommands
         /// Appends the CreateNgons, DiscardUnsplitMeshes and CompleteOpenCuts toggle options,
         /// which parameterize the mesh faces produced at the split boundary.
         /// </summary>
-        public static void AppendSplitBoundaryOptions(GetObject go)
+        public static void AppendSplitBoundaryOptions(this GetObject go)
         {
             CreateNgonsOptionObject = new OptionToggle(CreateNgonsIsOn,
                 Localization.LocalizeCommandOptionName("No", 44),
@@ -249,7 +248,7 @@ namespace MeshCommands
                 ref CompleteOpenCutsOptionObject);
         }
 
-        public static void AppendAllOptions(GetObject go, bool resultIsOnlyMesh,
+        public static void AppendAllOptions(this GetObject go, bool resultIsOnlyMesh,
             bool supportsSplitBoundary = false)
         {
             CurrentCoplanarResultIndex = -1;
@@ -265,11 +264,11 @@ namespace MeshCommands
                 AppendSplitBoundaryOptions(go);
             }
         }
-        public static bool AwaitResult(GetObject go, int min, Func<int, int, bool> other = null, int maxAmount = 0)
+        public static bool AwaitResult(this GetObject go, int min = 1, Func<int, int, bool> other = null, int maxAmount = 0)
         {
             return GetExtensions.AwaitResult(go, () => min, other, maxAmount);
         }
-        public static bool AwaitResult(GetObject go, Func<int> min, Func<int, int, bool> other = null, int maxAmount = 0)
+        public static bool AwaitResult(this GetObject go, Func<int> min, Func<int, int, bool> other = null, int maxAmount = 0)
         {
             while (go.GetMultiple(min(), maxAmount) == Rhino.Input.GetResult.Option)
             {
@@ -311,7 +310,7 @@ namespace MeshCommands
 
             return go.Result() == GetResult.Object && go.ObjectCount > 0;
         }
-        public static bool CheckTolerance(GetObject go)
+        public static bool CheckTolerance(this GetObject go)
         {
             if (go.OptionIndex() == CurrentToleranceResultIndex)
             {
@@ -322,7 +321,7 @@ namespace MeshCommands
         }
         #endregion Toleranty
         #region Misc
-        public static Mesh ExtractMeshFromObject(RhinoObject rhinoObject,
+        public static Mesh ExtractMeshFromObject(this RhinoObject rhinoObject,
             BoundingBox? box = null, Vector3d? vector = null, MeshingParameters p = null)
         {
             /// <summary> Used to convert objects of ObjectType Mesh, Surface, Extrusion or Extrusion curve into a mesh.
@@ -373,7 +372,7 @@ namespace MeshCommands
         }
         #endregion Misc
         #region Amendments
-        internal static double GetAdmendedTolerance(RhinoDoc doc)
+        internal static double GetAdmendedTolerance(this RhinoDoc doc)
         {
             if (doc == null)
             {
@@ -399,7 +398,7 @@ namespace MeshCommands
         /// sometimes a mesh will pass should_weld_aggressively test but not really require a cleanup, typical example
         /// being a large mesh with folds and a tight tolerance (<1e-6).
         /// </summary>
-        internal static bool CheckAndPerformAmendements(IList<Mesh> meshes, double tolerance,
+        internal static bool CheckAndPerformAmendements(this IList<Mesh> meshes, double tolerance,
             IList<Mesh> extrameshes = null, bool[] modified = null)
         {
             bool should_weld_aggressively = !(

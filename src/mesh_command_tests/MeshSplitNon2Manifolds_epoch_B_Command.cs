@@ -27,7 +27,7 @@ namespace MeshCommands
       getObject.SubObjectSelect = false;
       getObject.GeometryFilter = ObjectType.Mesh;
       getObject.SetCommandPrompt(Rhino.UI.Localization.LocalizeString("Select meshes to split", 67));
-      getObject.AppendAllOptions(includeCleanPreprocess : false, keepMFactor : true);
+      getObject.AppendAllOptions(resultIsOnlyMesh : false, supportsSplitBoundary : true);
       
 
       if (!getObject.AwaitResult())

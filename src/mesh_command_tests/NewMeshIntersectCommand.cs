@@ -204,7 +204,7 @@ namespace MeshCommands
         }
         meshet.GeometryFilter = ObjectType.Mesh | ObjectType.Brep | ObjectType.Extrusion | ObjectType.SubD | ObjectType.Surface;
         meshet.SetCommandPrompt(prompt);
-        meshet.AppendAllOptions(includeCleanPreprocess : true, keepMFactor : false);
+        meshet.AppendAllOptions(resultIsOnlyMesh : true, supportsSplitBoundary : false);
         if (secondSetToggle != null)
           meshet.AddOptionToggle(Localization.LocalizeCommandOptionName("SecondSet", 69), ref secondSetToggle);
 

@@ -21,7 +21,7 @@ namespace MeshCommands
   [CommandStyle(Style.ScriptRunner)]
   public class MeshUntangle : Command
   {
-    public override string EnglishName => LOC.COMMANDNAME("TestMeshUntangle");
+    public override string EnglishName => LOC.COMMANDNAME("MeshUntangle");
 
     RhinoDoc m_doc;
     MeshDisplayConduit m_conduit;
