@@ -42,7 +42,15 @@ namespace Rhino.Geometry.Intersect
       }
     }
 
-    public static Point3d[] MeshLine(Mesh mesh, Line line) => throw new NotImplementedException();
+    /// <summary>Where the line segment crosses the mesh, from its start on.</summary>
+    public static Point3d[] MeshLine(Mesh mesh, Line line)
+    {
+      List<double> hits = TriangleMath.LineHits(mesh, line);
+      var points = new Point3d[hits.Count];
+      for (int i = 0; i < points.Length; i++)
+        points[i] = line.PointAt(hits[i]);
+      return points;
+    }
 
     public static bool MeshMesh(IEnumerable<Mesh> meshes, double tolerance, out Polyline[] intersections,
       bool overlapsPolylines, out Polyline[] overlapsPolylinesResult, bool overlapsMesh, out Mesh overlapsMeshResult,

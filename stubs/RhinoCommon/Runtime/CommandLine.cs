@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Rhino.Commands;
 
 namespace Rhino.Runtime
@@ -23,7 +22,6 @@ namespace Rhino.Runtime
     }
 
     static readonly List<Source> g_sources = new List<Source>();
-    static readonly object g_command_lock = new object();
 
     internal static List<string> Tokenize(string line)
     {
@@ -130,8 +128,6 @@ namespace Rhino.Runtime
       var source = new Source { Echo = echo };
       foreach (string token in Tokenize(script ?? string.Empty))
         source.Tokens.Enqueue(token);
-      if (!Monitor.TryEnter(g_command_lock, 5000))
-        return false;
       lock (g_sources)
         g_sources.Add(source);
       try
@@ -157,7 +153,6 @@ namespace Rhino.Runtime
       {
         lock (g_sources)
           g_sources.Remove(source);
-        Monitor.Exit(g_command_lock);
       }
     }
 
@@ -167,27 +162,24 @@ namespace Rhino.Runtime
       RunMode mode = name.TrimStart('_').StartsWith("-") ? RunMode.Scripted : RunMode.Interactive;
       name = name.TrimStart('_', '-');
       RhinoDoc doc = RhinoDoc.ActiveDoc;
-      lock (g_command_lock)
+      if (HostCommands.TryRun(name, doc, out Result hostResult))
+        return hostResult;
+      Command command = HostUtils.FindCommand(name);
+      if (command == null)
       {
-        if (HostCommands.TryRun(name, doc, out Result hostResult))
-          return hostResult;
-        Command command = HostUtils.FindCommand(name);
-        if (command == null)
-        {
-          RhinoApp.WriteLine("Unknown command: " + name);
-          return Result.UnknownCommand;
-        }
-        try
-        {
-          return command.Run(doc, mode);
-        }
-        catch (Exception ex)
-        {
-          while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null)
-            ex = ex.InnerException;
-          RhinoApp.WriteLine("Command {0} failed: {1}: {2}", command.EnglishName, ex.GetType().Name, ex.Message);
-          return Result.Failure;
-        }
+        RhinoApp.WriteLine("Unknown command: " + name);
+        return Result.UnknownCommand;
+      }
+      try
+      {
+        return command.Run(doc, mode);
+      }
+      catch (Exception ex)
+      {
+        while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null)
+          ex = ex.InnerException;
+        RhinoApp.WriteLine("Command {0} failed: {1}: {2}", command.EnglishName, ex.GetType().Name, ex.Message);
+        return Result.Failure;
       }
     }
   }

@@ -1,0 +1,41 @@
+using NUnit.Framework;
+
+namespace MxTests
+{
+  public class HostCommandLineTests : HostTest
+  {
+    [Test]
+    public void TestMXDebugSetsTheChosenOptionAndRefusesUnknownNumbers()
+    {
+      string output = Run("TestMXDebug 3 True");
+      StringAssert.Contains("3: Dike (now Off)", output);
+      StringAssert.Contains("Debug option 3/'Dike' was False and is now set to True.", output);
+      StringAssert.Contains("3: Dike (now On)", Run("TestMXDebug 3 False"));
+      StringAssert.Contains("Option number 19 is unknown.", Run("TestMXDebug 19"));
+    }
+
+    [Test]
+    public void TestPrintMeshIntersectionErrorsFlipsTheSetting()
+    {
+      string first = Run("TestPrintMeshIntersectionErrors");
+      string second = Run("TestPrintMeshIntersectionErrors");
+      Assert.That(first + second, Does.Contain("are getting printed.").And.Contain("are silenced."));
+    }
+
+    [Test]
+    public void TestBrabedorDotNetHashingFindsTheHashesCoincide()
+    {
+      string output = Run("TestBrabedorDotNetHashing");
+      StringAssert.Contains("Content hash bytes and OpenNURBS hasher bytes coincide.", output);
+      StringAssert.Contains(".Net hash bytes and OpenNURBS hasher bytes coincide.", output);
+      StringAssert.Contains("NameHash bytes and ContentHash.NameHash bytes coincide.", output);
+    }
+
+    [Test]
+    public void ImportedBoxIsListedClosed()
+    {
+      Import(ObjBox("box", 0, 0, 0, 1, 1, 1));
+      StringAssert.IsMatch(@"1 box \S+ Mesh vertices=24 faces=6 closed", Run("List"));
+    }
+  }
+}
