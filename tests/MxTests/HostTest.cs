@@ -43,7 +43,10 @@ namespace MxTests
       RhinoDoc.ActiveDoc = m_users_doc;
     }
 
-    /// <summary>Runs the script's tokens as typed, and returns what the command line printed.</summary>
+    /// <summary>
+    /// Runs the script's tokens as typed, and returns what the command line printed. A prompt
+    /// left open when the script runs out is cancelled, also inside the host.
+    /// </summary>
     protected static string Run(string script)
     {
       TextWriter previous = Console.Out;
@@ -51,7 +54,7 @@ namespace MxTests
       Console.SetOut(new Tee(previous, captured));
       try
       {
-        RhinoApp.RunScript(script, true);
+        RhinoApp.RunScript(script + " _Cancel _Cancel", true);
       }
       finally
       {

@@ -22,6 +22,7 @@ namespace Rhino.Runtime
     }
 
     static readonly List<Source> g_sources = new List<Source>();
+    static bool g_end_of_input;
 
     internal static List<string> Tokenize(string line)
     {
@@ -72,7 +73,10 @@ namespace Rhino.Runtime
               RhinoApp.Write(prompt + " ");
             string line = source.Reader.ReadLine();
             if (line == null)
+            {
+              g_end_of_input = true;
               return null;
+            }
             read = !Console.IsInputRedirected;
             List<string> tokens = Tokenize(line);
             if (tokens.Count == 0)
@@ -107,9 +111,9 @@ namespace Rhino.Runtime
       try
       {
         string token;
-        while ((token = NextToken("Command:")) != null)
+        while ((token = NextToken("Command:")) != null || !g_end_of_input)
         {
-          if (token.Length == 0)
+          if (string.IsNullOrEmpty(token))
             continue;
           if (HostCommands.IsExit(token))
             break;
@@ -141,10 +145,10 @@ namespace Rhino.Runtime
               break;
             token = source.Tokens.Dequeue();
           }
+          if (token.Length == 0 || token.Equals("_Cancel", StringComparison.OrdinalIgnoreCase) || HostCommands.IsExit(token))
+            continue;
           if (echo)
             RhinoApp.WriteLine("Command: " + token);
-          if (token.Length == 0 || HostCommands.IsExit(token))
-            continue;
           RunCommand(token);
         }
         return true;
