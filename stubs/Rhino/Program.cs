@@ -13,6 +13,7 @@ static class Program
     HostUtils.StartHost(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
     foreach (string file in args)
       RhinoApp.RunScript("_Import \"" + file + "\"", false);
+    Rhino.Display.ViewWindow.Open();
     HostUtils.RunCommandLine(Console.In);
     return 0;
   }

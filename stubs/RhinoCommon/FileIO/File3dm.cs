@@ -1,6 +1,11 @@
 // Stand-in for RhinoCommon's File3dm: a plain text file of its layers, notes and objects.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
@@ -8,29 +13,76 @@ namespace Rhino.FileIO
 {
   public class File3dmWriteOptions { }
 
+  /// <summary>
+  /// Written as text: a line per layer, the notes between "notes" and "end notes", then each
+  /// object as OBJ lines ("o" with its layer, "v", "f", "l").
+  /// </summary>
   public class File3dm
   {
-    public File3dmLayerTable AllLayers => throw new NotImplementedException();
-    public File3dmObjectTable Objects => throw new NotImplementedException();
-    public File3dmNotes Notes => throw new NotImplementedException();
-    public bool Write(string path, File3dmWriteOptions options) => throw new NotImplementedException();
+    public File3dmLayerTable AllLayers { get; } = new File3dmLayerTable();
+    public File3dmObjectTable Objects { get; } = new File3dmObjectTable();
+    public File3dmNotes Notes { get; } = new File3dmNotes();
+
+    public bool Write(string path, File3dmWriteOptions options)
+    {
+      var text = new StringBuilder();
+      foreach (File3dmLayer layer in AllLayers.Layers)
+        text.AppendLine("layer " + layer.Name + " " + layer.Color.Name + (layer.IsVisible ? " visible" : " hidden"));
+      text.AppendLine("notes" + (Notes.IsVisible ? " visible" : " hidden"));
+      text.AppendLine((Notes.Notes ?? "").TrimEnd('\n'));
+      text.AppendLine("end notes");
+      int base_index = 1;
+      foreach (var item in Objects.Items)
+      {
+        text.AppendLine("o " + item.Item1.GetType().Name.ToLowerInvariant() + " layer " + AllLayers.FindIndex(item.Item2)?.Name);
+        Point3d[] points = item.Item1 is Mesh mesh ? mesh.m_vertices.ToArray() : ((Curve)item.Item1).TryGetPolyline(out Polyline polyline) ? polyline.ToArray() : new Point3d[0];
+        foreach (Point3d p in points)
+          text.AppendLine(string.Format(CultureInfo.InvariantCulture, "v {0:R} {1:R} {2:R}", p.X, p.Y, p.Z));
+        IEnumerable<int[]> lines = item.Item1 is Mesh faces ? faces.m_faces.Select(f => f.Corners) : new[] { Enumerable.Range(0, points.Length).ToArray() };
+        foreach (int[] line in lines)
+          text.AppendLine((item.Item1 is Mesh ? "f " : "l ") + string.Join(" ", line.Select(i => (i + base_index).ToString(CultureInfo.InvariantCulture))));
+        base_index += points.Length;
+      }
+      File.WriteAllText(path, text.ToString());
+      return true;
+    }
   }
 
   public class File3dmLayer
   {
-    public bool IsVisible { get; set; }
+    public string Name { get; internal set; }
+    public Color Color { get; internal set; }
+    public bool IsVisible { get; set; } = true;
   }
 
   public class File3dmLayerTable
   {
-    public int AddLayer(string name, Color color) => throw new NotImplementedException();
-    public File3dmLayer FindIndex(int index) => throw new NotImplementedException();
+    internal readonly List<File3dmLayer> Layers = new List<File3dmLayer>();
+
+    public int AddLayer(string name, Color color)
+    {
+      Layers.Add(new File3dmLayer { Name = name, Color = color });
+      return Layers.Count - 1;
+    }
+
+    public File3dmLayer FindIndex(int index) => index >= 0 && index < Layers.Count ? Layers[index] : null;
   }
 
   public class File3dmObjectTable
   {
-    public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => throw new NotImplementedException();
-    public Guid AddCurve(Curve curve, ObjectAttributes attributes) => throw new NotImplementedException();
+    internal readonly List<Tuple<GeometryBase, int>> Items = new List<Tuple<GeometryBase, int>>();
+
+    public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh, attributes);
+
+    public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve, attributes);
+
+    Guid Add(GeometryBase geometry, ObjectAttributes attributes)
+    {
+      if (geometry == null)
+        return Guid.Empty;
+      Items.Add(Tuple.Create(geometry.Duplicate(), attributes?.LayerIndex ?? 0));
+      return Guid.NewGuid();
+    }
   }
 
   public class File3dmNotes

@@ -70,7 +70,9 @@ namespace Rhino.Runtime
           {
             if (!Console.IsInputRedirected)
               RhinoApp.Write(prompt + " ");
-            string line = source.Reader.ReadLine();
+            System.Threading.Monitor.Exit(g_sources);
+            string line;
+            try { line = source.Reader.ReadLine(); } finally { System.Threading.Monitor.Enter(g_sources); }
             if (line == null)
               return null;
             read = !Console.IsInputRedirected;
@@ -114,6 +116,7 @@ namespace Rhino.Runtime
           if (HostCommands.IsExit(token))
             break;
           RunCommand(token);
+          RhinoDoc.ActiveDoc?.Views.Redraw();
         }
       }
       finally
