@@ -71,7 +71,9 @@ namespace Rhino.Runtime
           {
             if (!Console.IsInputRedirected)
               RhinoApp.Write(prompt + " ");
-            string line = source.Reader.ReadLine();
+            System.Threading.Monitor.Exit(g_sources);
+            string line;
+            try { line = source.Reader.ReadLine(); } finally { System.Threading.Monitor.Enter(g_sources); }
             if (line == null)
             {
               g_end_of_input = true;
@@ -118,6 +120,7 @@ namespace Rhino.Runtime
           if (HostCommands.IsExit(token))
             break;
           RunCommand(token);
+          RhinoDoc.ActiveDoc?.Views.Redraw();
         }
       }
       finally
