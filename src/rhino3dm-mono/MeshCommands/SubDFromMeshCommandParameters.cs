@@ -41,7 +41,7 @@ namespace MeshCommands
             null,
             null,
             SubD.SubDType.DefaultQuad,
-            OutputType.SubD,
+            OutputType.LimitSurfaceMesh,
             RhinoSubDDisplay.DefaultDisplayDensity
             );
       }
@@ -445,7 +445,7 @@ namespace MeshCommands
   class SubDFromMeshOptions
   {
     public SubD.InteriorCreaseOption InteriorCreaseTest { get; set; }
-    public SubD.InteriorCreaseOption InteriorCreaseOption{ get; set; }
+    public SubD.InteriorCreaseOption InteriorCreaseOption{ get { return InteriorCreaseTest; } set { InteriorCreaseTest = value; } }
     public static SubD.InteriorCreaseOption InteriorCreaseOptionFromInt( int i )
     {
       if ( System.Enum.IsDefined(typeof(SubD.InteriorCreaseOption), (byte)i))
@@ -455,7 +455,7 @@ namespace MeshCommands
 
     public double MinimumCreaseAngleRadians { get; set; }
 
-    public SubD.ConvexCornerOption ConvexCornerOption { get; set; }
+    public SubD.ConvexCornerOption ConvexCornerOption { get { return ConvexCornerTest; } set { ConvexCornerTest = value; } }
     public SubD.ConvexCornerOption ConvexCornerTest { get; set; }
     public static SubD.ConvexCornerOption ConvexCornerOptionFromInt( int i )
     {

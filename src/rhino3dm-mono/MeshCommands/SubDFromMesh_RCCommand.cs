@@ -322,9 +322,9 @@ namespace MeshCommands
         if (0 == patchGetter.SCount)
           RhinoApp.Write(Localization.LocalizeString("No NURBS patches at this display density. Increase the display density to see some NURBS patches.\n", 18));
         else if (patchGetter.XCount > 0)
-          RhinoApp.Write(Localization.LocalizeString("Created %u NURBS patches. Increase the display density to see more.\n", 19), patchGetter.SCount);
+          RhinoApp.Write(Localization.LocalizeString("Created {0} NURBS patches. Increase the display density to see more.\n", 19), patchGetter.SCount);
         else
-          RhinoApp.Write( Localization.LocalizeString("Created %u NURBS patches.\n",20), patchGetter.SCount);
+          RhinoApp.Write( Localization.LocalizeString("Created {0} NURBS patches.\n",20), patchGetter.SCount);
       }
       return true;
     }
@@ -414,7 +414,7 @@ namespace MeshCommands
         if ( null == m_toggle )
           return false;
 
-        if (m_gopt_crease_type_optdex != currentOpt.CurrentListOptionIndex)
+        if (m_gopt_crease_type_optdex != currentOpt.Index)
           return false;
 
         if (m_toggle.CurrentValue)

@@ -81,19 +81,4 @@ namespace Rhino.Display
     protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
     protected virtual void PostDrawObjects(DrawEventArgs e) { }
   }
-
-  public enum AnalysisStyle { Wireframe, FalseColor, Texture }
-
-  public abstract class VisualAnalysisMode
-  {
-    public static VisualAnalysisMode Register(Type customAnalysisModeType) => throw new NotImplementedException();
-    public static VisualAnalysisMode Find(Type t) => throw new NotImplementedException();
-    public abstract string Name { get; }
-    public abstract AnalysisStyle Style { get; }
-    public Guid Id => GetType().GUID;
-    public virtual bool ShowIsoCurves => false;
-    public virtual bool ObjectSupportsAnalysisMode(RhinoObject obj) => true;
-    protected virtual void UpdateVertexColors(RhinoObject obj, Mesh[] meshes) { }
-    internal void Apply(RhinoObject obj) => throw new NotImplementedException();
-  }
 }

@@ -177,7 +177,7 @@ namespace Rhino.DocObjects
       lock (m_analysis_modes)
       {
         if (!enable)
-          return m_analysis_modes.Remove(mode);
+          return m_analysis_modes.Remove(mode) && mode.Remove(this);
         if (m_analysis_modes.Contains(mode) || !mode.ObjectSupportsAnalysisMode(this))
           return false;
         m_analysis_modes.Add(mode);
