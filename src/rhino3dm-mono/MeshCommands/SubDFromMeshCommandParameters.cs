@@ -439,7 +439,7 @@ namespace MeshCommands
 
   class RhinoSubDDisplay
   {
-    public static int DefaultDisplayDensity { get; set; }
+    public static int DefaultDisplayDensity { get; set; } = 4;
   }
 
   class SubDFromMeshOptions

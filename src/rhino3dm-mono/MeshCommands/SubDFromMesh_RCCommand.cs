@@ -380,7 +380,7 @@ namespace MeshCommands
       private int AddOptionAsYesNo(SubDFromMeshOptions subdFromMeshOptions, GetOption gopt)
       {
         Clear();
-        m_toggle = new OptionToggle(true, 
+        m_toggle = new OptionToggle(subdFromMeshOptions.InteriorCreaseTest == SubD.InteriorCreaseOption.MeshNormalRequired || subdFromMeshOptions.InteriorCreaseTest == SubD.InteriorCreaseOption.MeshUvRequired, 
           Localization.LocalizeCommandOptionValue("No", 28), 
           Localization.LocalizeCommandOptionValue("Yes", 29));
 
