@@ -173,10 +173,11 @@ namespace MeshCommands
         GetExtensions.AppendMarkOpenCutsOption(go);
 
       int opt_delete = -1;
+      OptionToggle delete = null;
       if (!isFirstPrompt && SupportsDeleteSecondSet)
       {
         ActuallyDeleteSecondSet = Settings.GetBool("DeleteInput", true);
-        OptionToggle delete = new OptionToggle(ActuallyDeleteSecondSet, Localization.LocalizeCommandOptionValue("No", 64), Localization.LocalizeCommandOptionValue("Yes", 65));
+        delete = new OptionToggle(ActuallyDeleteSecondSet, Localization.LocalizeCommandOptionValue("No", 64), Localization.LocalizeCommandOptionValue("Yes", 65));
         opt_delete = go.AddOptionToggle(Localization.LocalizeCommandOptionName("DeleteInput", 63), ref delete);
       }
 
@@ -190,7 +191,7 @@ namespace MeshCommands
             int opt_i = go.OptionIndex();
             if (opt_i == opt_delete)
             {
-              ActuallyDeleteSecondSet = !ActuallyDeleteSecondSet;
+              ActuallyDeleteSecondSet = delete.CurrentValue;
               Settings.SetBool("DeleteInput", ActuallyDeleteSecondSet);
             }
           }
