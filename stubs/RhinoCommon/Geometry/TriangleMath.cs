@@ -158,6 +158,8 @@ namespace Rhino.Geometry
             break;
           }
         }
+        if (chain.Count > 3 && chain.First.Value.DistanceTo(chain.Last.Value) <= tolerance)
+          chain.Last.Value = chain.First.Value;
         result.Add(new Polyline(chain));
       }
       return result;
