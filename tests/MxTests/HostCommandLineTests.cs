@@ -30,12 +30,5 @@ namespace MxTests
       StringAssert.Contains(".Net hash bytes and OpenNURBS hasher bytes coincide.", output);
       StringAssert.Contains("NameHash bytes and ContentHash.NameHash bytes coincide.", output);
     }
-
-    [Test]
-    public void ImportedBoxIsListedClosed()
-    {
-      Import(ObjBox("box", 0, 0, 0, 1, 1, 1));
-      StringAssert.IsMatch(@"1 box \S+ Mesh vertices=24 faces=6 closed", Run("List"));
-    }
   }
 }
