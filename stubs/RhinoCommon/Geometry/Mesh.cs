@@ -72,7 +72,6 @@ namespace Rhino.Geometry
     public MeshVertexColorList VertexColors { get; }
     public MeshNgonList Ngons { get; }
     public MeshTopologyEdgeList TopologyEdges => new MeshTopologyEdgeList(Topology);
-    public MeshTopologyVertexList TopologyVertices => new MeshTopologyVertexList(Topology);
 
     internal MeshTopology Topology
     {
@@ -352,8 +351,6 @@ namespace Rhino.Geometry
       var line = new Line(polyline.First, polyline.Last);
       return line.Length > tolerance && polyline.All(p => line.DistanceTo(p, true) <= tolerance);
     }
-
-    public bool IsClosed => TryGetPolyline(out Polyline polyline) && polyline.IsClosed;
   }
 
   public class PolylineCurve : Curve

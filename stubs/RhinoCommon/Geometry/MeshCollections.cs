@@ -15,7 +15,6 @@ namespace Rhino.Geometry.Collections
 
   public class MeshNgonList
   {
-    public int Count => 0;
     public void Clear() { }
   }
 
@@ -29,8 +28,6 @@ namespace Rhino.Geometry.Collections
     }
 
     public int Count => m_mesh.m_vertices.Count;
-
-    public Point3f this[int index] => new Point3f((float)m_mesh.m_vertices[index].X, (float)m_mesh.m_vertices[index].Y, (float)m_mesh.m_vertices[index].Z);
 
     public Point3d Point3dAt(int index) => m_mesh.m_vertices[index];
 
@@ -108,10 +105,6 @@ namespace Rhino.Geometry.Collections
     {
       m_mesh = mesh;
     }
-
-    public int Count => m_mesh.m_normals.Count;
-
-    public Vector3f this[int index] => m_mesh.m_normals[index];
 
     public void Destroy() => m_mesh.m_normals.Clear();
 
@@ -218,34 +211,5 @@ namespace Rhino.Geometry.Collections
       IndexPair pair = m_topology.Edges[edgeIndex];
       return new Line(m_topology.TopologyPoints[pair.I], m_topology.TopologyPoints[pair.J]);
     }
-
-    /// <summary>The edge between two topology vertices, or -1.</summary>
-    public int GetEdgeIndex(int topologyVertex1, int topologyVertex2) =>
-      m_topology.EdgeIndex.TryGetValue(MeshTopology.Key(topologyVertex1, topologyVertex2), out int e) ? e : -1;
-
-    public int[] GetEdgesForFace(int faceIndex) => (int[])m_topology.FaceEdges[faceIndex].Clone();
-  }
-
-  public class MeshTopologyVertexList
-  {
-    readonly MeshTopology m_topology;
-
-    internal MeshTopologyVertexList(MeshTopology topology)
-    {
-      m_topology = topology;
-    }
-
-    public int Count => m_topology.TopologyPoints.Count;
-
-    public Point3d this[int index] => m_topology.TopologyPoints[index];
-
-    public int TopologyVertexIndex(int vertexIndex) => m_topology.VertexToTopology[vertexIndex];
-
-    public int[] MeshVertexIndices(int topologyVertexIndex) => m_topology.TopologyToVertices[topologyVertexIndex].ToArray();
-
-    /// <summary>The topology vertices one edge away.</summary>
-    public int[] ConnectedTopologyVertices(int topologyVertexIndex) =>
-      m_topology.Edges.Where(e => e.I == topologyVertexIndex || e.J == topologyVertexIndex)
-        .Select(e => e.I == topologyVertexIndex ? e.J : e.I).ToArray();
   }
 }

@@ -11,7 +11,6 @@ namespace Rhino.Geometry
     double m_x, m_y, m_z;
 
     public Point3d(double x, double y, double z) { m_x = x; m_y = y; m_z = z; }
-    public Point3d(Point3f point) { m_x = point.X; m_y = point.Y; m_z = point.Z; }
 
     public double X { get { return m_x; } set { m_x = value; } }
     public double Y { get { return m_y; } set { m_y = value; } }
@@ -42,7 +41,6 @@ namespace Rhino.Geometry
     public static Point3d operator -(Point3d p, Vector3d v) { return new Point3d(p.m_x - v.X, p.m_y - v.Y, p.m_z - v.Z); }
     public static Vector3d operator -(Point3d a, Point3d b) { return new Vector3d(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z); }
     public static Point3d operator +(Point3d a, Point3d b) { return new Point3d(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z); }
-    public static Point3d operator *(Point3d p, double t) { return new Point3d(p.m_x * t, p.m_y * t, p.m_z * t); }
     public static Point3d operator *(double t, Point3d p) { return new Point3d(p.m_x * t, p.m_y * t, p.m_z * t); }
     public static Point3d operator /(Point3d p, double t) { return new Point3d(p.m_x / t, p.m_y / t, p.m_z / t); }
     public static bool operator ==(Point3d a, Point3d b) { return a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z; }
@@ -78,16 +76,6 @@ namespace Rhino.Geometry
     }
   }
 
-  public struct Point3f
-  {
-    float m_x, m_y, m_z;
-    public Point3f(float x, float y, float z) { m_x = x; m_y = y; m_z = z; }
-    public float X { get { return m_x; } set { m_x = value; } }
-    public float Y { get { return m_y; } set { m_y = value; } }
-    public float Z { get { return m_z; } set { m_z = value; } }
-    public static implicit operator Point3d(Point3f p) { return new Point3d(p.m_x, p.m_y, p.m_z); }
-  }
-
   public struct Vector3f
   {
     float m_x, m_y, m_z;
@@ -95,15 +83,6 @@ namespace Rhino.Geometry
     public float X { get { return m_x; } set { m_x = value; } }
     public float Y { get { return m_y; } set { m_y = value; } }
     public float Z { get { return m_z; } set { m_z = value; } }
-
-    // Scales to unit length; false (and unchanged) when the length is zero or not finite.
-    public bool Unitize()
-    {
-      double len = Math.Sqrt((double)m_x * m_x + (double)m_y * m_y + (double)m_z * m_z);
-      if (!(len > 0) || double.IsInfinity(len)) return false;
-      m_x = (float)(m_x / len); m_y = (float)(m_y / len); m_z = (float)(m_z / len);
-      return true;
-    }
   }
 
   public struct Vector3d : IEquatable<Vector3d>
@@ -119,18 +98,11 @@ namespace Rhino.Geometry
     public double Y { get { return m_y; } set { m_y = value; } }
     public double Z { get { return m_z; } set { m_z = value; } }
 
-    public static Vector3d XAxis { get { return new Vector3d(1, 0, 0); } }
     public static Vector3d YAxis { get { return new Vector3d(0, 1, 0); } }
-    public static Vector3d ZAxis { get { return new Vector3d(0, 0, 1); } }
     public static Vector3d Zero { get { return new Vector3d(0, 0, 0); } }
-    public static Vector3d Unset { get { return new Vector3d(UnsetValue, UnsetValue, UnsetValue); } }
-
-    public bool IsValid { get { return Ok(m_x) && Ok(m_y) && Ok(m_z); } }
-    static bool Ok(double v) { return v > UnsetValue && v < -UnsetValue; }
 
     public double Length { get { return Math.Sqrt(SquareLength); } }
     public double SquareLength { get { return m_x * m_x + m_y * m_y + m_z * m_z; } }
-    public bool IsZero { get { return m_x == 0 && m_y == 0 && m_z == 0; } }
 
     // Scales to unit length; false (and unchanged) when the length is zero or not finite.
     public bool Unitize()
@@ -145,7 +117,6 @@ namespace Rhino.Geometry
     {
       return new Vector3d(a.m_y * b.m_z - a.m_z * b.m_y, a.m_z * b.m_x - a.m_x * b.m_z, a.m_x * b.m_y - a.m_y * b.m_x);
     }
-    public static double Multiply(Vector3d a, Vector3d b) { return a * b; }
 
     // Angle between the two directions in [0, pi]; unset value when either vector has no direction.
     public static double VectorAngle(Vector3d a, Vector3d b)
@@ -154,16 +125,9 @@ namespace Rhino.Geometry
       return Math.Atan2(CrossProduct(a, b).Length, a * b);
     }
 
-    // Directions ignore translation: only the upper-left 3x3 block applies.
-    public void Transform(Transform xf) { this = xf * this; }
-
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z); }
-    public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z); }
-    public static Vector3d operator +(Vector3d v) { return v; }
     public static Vector3d operator -(Vector3d v) { return new Vector3d(-v.m_x, -v.m_y, -v.m_z); }
     public static Vector3d operator *(Vector3d v, double t) { return new Vector3d(v.m_x * t, v.m_y * t, v.m_z * t); }
-    public static Vector3d operator *(double t, Vector3d v) { return new Vector3d(v.m_x * t, v.m_y * t, v.m_z * t); }
-    public static Vector3d operator /(Vector3d v, double t) { return new Vector3d(v.m_x / t, v.m_y / t, v.m_z / t); }
     public static double operator *(Vector3d a, Vector3d b) { return a.m_x * b.m_x + a.m_y * b.m_y + a.m_z * b.m_z; }
     public static bool operator ==(Vector3d a, Vector3d b) { return a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z; }
     public static bool operator !=(Vector3d a, Vector3d b) { return !(a == b); }
@@ -196,18 +160,11 @@ namespace Rhino.Geometry
     public Point3d To { get { return m_to; } set { m_to = value; } }
     public double FromX { get { return m_from.X; } set { m_from.X = value; } }
     public double FromY { get { return m_from.Y; } set { m_from.Y = value; } }
-    public double FromZ { get { return m_from.Z; } set { m_from.Z = value; } }
     public double ToX { get { return m_to.X; } set { m_to.X = value; } }
     public double ToY { get { return m_to.Y; } set { m_to.Y = value; } }
-    public double ToZ { get { return m_to.Z; } set { m_to.Z = value; } }
 
     public double Length { get { return m_from.DistanceTo(m_to); } }
     public Vector3d Direction { get { return m_to - m_from; } }
-    public Vector3d UnitTangent
-    {
-      get { var d = Direction; return d.Unitize() ? d : Vector3d.Zero; }
-    }
-    public bool IsValid { get { return m_from.IsValid && m_to.IsValid && m_from != m_to; } }
 
     public Point3d PointAt(double t) { return Point3d.Interpolate(m_from, m_to, t); }
 
@@ -239,17 +196,13 @@ namespace Rhino.Geometry
       m_from.Transform(xf); m_to.Transform(xf);
       return true;
     }
-
-    public void Flip() { var t = m_from; m_from = m_to; m_to = t; }
   }
 
   public class Polyline : Rhino.Collections.RhinoList<Point3d>
   {
     public Polyline() : base() { }
-    public Polyline(int capacity) : base(capacity) { }
     public Polyline(IEnumerable<Point3d> points) : base(points) { }
 
-    public bool IsValid { get { return Count >= 2; } }
     public bool IsClosed { get { return Count >= 3 && this[0].DistanceTo(this[Count - 1]) <= 1e-12; } }
 
     // Unset when the polyline is empty.
@@ -275,55 +228,12 @@ namespace Rhino.Geometry
     }
 
     public BoundingBox BoundingBox { get { return new BoundingBox(this); } }
-    public int SegmentCount { get { return Count > 1 ? Count - 1 : 0; } }
-
-    public Line SegmentAt(int index)
-    {
-      if (index < 0 || index >= SegmentCount) throw new ArgumentOutOfRangeException("index");
-      return new Line(this[index], this[index + 1]);
-    }
-
-    public Line[] GetSegments()
-    {
-      var segs = new Line[SegmentCount];
-      for (int i = 0; i < segs.Length; i++) segs[i] = new Line(this[i], this[i + 1]);
-      return segs;
-    }
-
-    public Point3d ClosestPoint(Point3d testPoint)
-    {
-      if (Count == 0) return Point3d.Unset;
-      if (Count == 1) return this[0];
-      Point3d best = this[0];
-      double bestD = double.MaxValue;
-      for (int i = 1; i < Count; i++)
-      {
-        var p = new Line(this[i - 1], this[i]).ClosestPoint(testPoint, true);
-        double d = p.DistanceToSquared(testPoint);
-        if (d < bestD) { bestD = d; best = p; }
-      }
-      return best;
-    }
-
-    // t = segment index + fraction along that segment, clamped to [0, SegmentCount].
-    public Point3d PointAt(double t)
-    {
-      if (Count == 0) return Point3d.Unset;
-      int n = SegmentCount;
-      if (n == 0) return this[0];
-      if (!(t > 0)) t = 0;
-      if (t > n) t = n;
-      int i = (int)Math.Floor(t);
-      if (i >= n) i = n - 1;
-      return Point3d.Interpolate(this[i], this[i + 1], t - i);
-    }
 
     public Polyline Duplicate() { return new Polyline(this); }
   }
 
   public struct BoundingBox
   {
-    const double UnsetValue = -1.23432101234321e+308;
     Point3d m_min, m_max;
 
     public BoundingBox(Point3d min, Point3d max) { m_min = min; m_max = max; }
@@ -340,7 +250,6 @@ namespace Rhino.Geometry
     public Point3d Max { get { return m_max; } set { m_max = value; } }
 
     public static BoundingBox Empty { get { return new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0)); } }
-    public static BoundingBox Unset { get { return new BoundingBox(Point3d.Unset, Point3d.Unset); } }
 
     public bool IsValid
     {
@@ -353,26 +262,6 @@ namespace Rhino.Geometry
 
     public Point3d Center { get { return 0.5 * (m_min + m_max); } }
     public Vector3d Diagonal { get { return m_max - m_min; } }
-
-    public double Area
-    {
-      get
-      {
-        if (!IsValid) return 0;
-        var d = Diagonal;
-        return 2.0 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X);
-      }
-    }
-
-    public double Volume
-    {
-      get
-      {
-        if (!IsValid) return 0;
-        var d = Diagonal;
-        return d.X * d.Y * d.Z;
-      }
-    }
 
     public void Union(BoundingBox other)
     {
@@ -389,8 +278,6 @@ namespace Rhino.Geometry
       m_min = new Point3d(Math.Min(m_min.X, point.X), Math.Min(m_min.Y, point.Y), Math.Min(m_min.Z, point.Z));
       m_max = new Point3d(Math.Max(m_max.X, point.X), Math.Max(m_max.Y, point.Y), Math.Max(m_max.Z, point.Z));
     }
-
-    public static BoundingBox Union(BoundingBox a, BoundingBox b) { var r = a; r.Union(b); return r; }
 
     // Invalid boxes are left alone.
     public void Inflate(double amount) { Inflate(amount, amount, amount); }
@@ -452,21 +339,11 @@ namespace Rhino.Geometry
     double m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
     public double M00 { get { return m00; } set { m00 = value; } }
-    public double M01 { get { return m01; } set { m01 = value; } }
-    public double M02 { get { return m02; } set { m02 = value; } }
     public double M03 { get { return m03; } set { m03 = value; } }
-    public double M10 { get { return m10; } set { m10 = value; } }
     public double M11 { get { return m11; } set { m11 = value; } }
-    public double M12 { get { return m12; } set { m12 = value; } }
     public double M13 { get { return m13; } set { m13 = value; } }
-    public double M20 { get { return m20; } set { m20 = value; } }
-    public double M21 { get { return m21; } set { m21 = value; } }
     public double M22 { get { return m22; } set { m22 = value; } }
     public double M23 { get { return m23; } set { m23 = value; } }
-    public double M30 { get { return m30; } set { m30 = value; } }
-    public double M31 { get { return m31; } set { m31 = value; } }
-    public double M32 { get { return m32; } set { m32 = value; } }
-    public double M33 { get { return m33; } set { m33 = value; } }
 
     public double this[int row, int column]
     {
@@ -498,22 +375,6 @@ namespace Rhino.Geometry
     {
       get { var t = new Transform(); t.m00 = t.m11 = t.m22 = t.m33 = 1.0; return t; }
     }
-    public static Transform ZeroTransformation { get { return new Transform(); } }
-    public static Transform Unset
-    {
-      get
-      {
-        var t = new Transform();
-        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = UnsetValue;
-        return t;
-      }
-    }
-
-    public static Transform Translation(Vector3d motion) { return Translation(motion.X, motion.Y, motion.Z); }
-    public static Transform Translation(double dx, double dy, double dz)
-    {
-      var t = Identity; t.m03 = dx; t.m13 = dy; t.m23 = dz; return t;
-    }
 
     // Uniform scale about the anchor point.
     public static Transform Scale(Point3d anchor, double scaleFactor)
@@ -522,59 +383,6 @@ namespace Rhino.Geometry
       t.m00 = t.m11 = t.m22 = scaleFactor;
       double k = 1.0 - scaleFactor;
       t.m03 = anchor.X * k; t.m13 = anchor.Y * k; t.m23 = anchor.Z * k;
-      return t;
-    }
-
-    // Right-handed rotation about the axis through center (Rodrigues); Unset when the axis has no direction.
-    public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
-    {
-      var a = rotationAxis;
-      if (!a.Unitize()) return Unset;
-      double s = Math.Sin(angleRadians), c = Math.Cos(angleRadians);
-      // Snap the round-off of exact quarter turns so that e.g. a half turn is exactly -1/0.
-      if (Math.Abs(s) < 1e-14) { s = 0; c = c < 0 ? -1 : 1; }
-      else if (Math.Abs(c) < 1e-14) { c = 0; s = s < 0 ? -1 : 1; }
-      double k = 1.0 - c, x = a.X, y = a.Y, z = a.Z;
-      var t = Identity;
-      t.m00 = c + k * x * x;     t.m01 = k * x * y - s * z; t.m02 = k * x * z + s * y;
-      t.m10 = k * y * x + s * z; t.m11 = c + k * y * y;     t.m12 = k * y * z - s * x;
-      t.m20 = k * z * x - s * y; t.m21 = k * z * y + s * x; t.m22 = c + k * z * z;
-      double px = rotationCenter.X, py = rotationCenter.Y, pz = rotationCenter.Z;
-      t.m03 = px - (t.m00 * px + t.m01 * py + t.m02 * pz);
-      t.m13 = py - (t.m10 * px + t.m11 * py + t.m12 * pz);
-      t.m23 = pz - (t.m20 * px + t.m21 * py + t.m22 * pz);
-      return t;
-    }
-
-    // Maps coordinates in the frame of planeFrom to the same coordinates in the frame of planeTo.
-    public static Transform PlaneToPlane(Plane planeFrom, Plane planeTo)
-    {
-      var f = new[] { planeFrom.XAxis, planeFrom.YAxis, planeFrom.ZAxis };
-      var g = new[] { planeTo.XAxis, planeTo.YAxis, planeTo.ZAxis };
-      var t = Identity;
-      for (int r = 0; r < 3; r++)
-        for (int c = 0; c < 3; c++)
-        {
-          double v = 0;
-          for (int i = 0; i < 3; i++) v += Comp(g[i], r) * Comp(f[i], c);
-          t[r, c] = v;
-        }
-      var o = planeFrom.Origin;
-      var moved = t * o;
-      t.m03 = planeTo.Origin.X - moved.X;
-      t.m13 = planeTo.Origin.Y - moved.Y;
-      t.m23 = planeTo.Origin.Z - moved.Z;
-      return t;
-    }
-    static double Comp(Vector3d v, int i) { return i == 0 ? v.X : (i == 1 ? v.Y : v.Z); }
-
-    // a * b applies b first, then a.
-    public static Transform operator *(Transform a, Transform b)
-    {
-      var t = new Transform();
-      for (int r = 0; r < 4; r++)
-        for (int c = 0; c < 4; c++)
-          t[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
       return t;
     }
 
@@ -587,52 +395,6 @@ namespace Rhino.Geometry
         s * (m.m00 * x + m.m01 * y + m.m02 * z + m.m03),
         s * (m.m10 * x + m.m11 * y + m.m12 * z + m.m13),
         s * (m.m20 * x + m.m21 * y + m.m22 * z + m.m23));
-    }
-
-    public static Vector3d operator *(Transform m, Vector3d v)
-    {
-      double x = v.X, y = v.Y, z = v.Z;
-      return new Vector3d(
-        m.m00 * x + m.m01 * y + m.m02 * z,
-        m.m10 * x + m.m11 * y + m.m12 * z,
-        m.m20 * x + m.m21 * y + m.m22 * z);
-    }
-
-    // Gauss-Jordan elimination with partial pivoting; false (and Unset) when the matrix is singular.
-    public bool TryGetInverse(out Transform inverse)
-    {
-      inverse = Unset;
-      if (!IsValid) return false;
-      var a = new double[4, 8];
-      double scale = 0;
-      for (int r = 0; r < 4; r++)
-      {
-        for (int c = 0; c < 4; c++) { a[r, c] = this[r, c]; scale = Math.Max(scale, Math.Abs(a[r, c])); }
-        a[r, 4 + r] = 1.0;
-      }
-      if (scale == 0) return false;
-      double tol = scale * 1e-14;
-      for (int col = 0; col < 4; col++)
-      {
-        int piv = col;
-        for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r, col]) > Math.Abs(a[piv, col])) piv = r;
-        if (Math.Abs(a[piv, col]) <= tol) return false;
-        if (piv != col)
-          for (int c = 0; c < 8; c++) { double tmp = a[col, c]; a[col, c] = a[piv, c]; a[piv, c] = tmp; }
-        double d = a[col, col];
-        for (int c = 0; c < 8; c++) a[col, c] /= d;
-        for (int r = 0; r < 4; r++)
-        {
-          if (r == col) continue;
-          double f = a[r, col];
-          if (f == 0) continue;
-          for (int c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
-        }
-      }
-      var inv = new Transform();
-      for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) inv[r, c] = a[r, 4 + c];
-      inverse = inv;
-      return true;
     }
 
     // Every entry is finite and none is the unset value.
@@ -672,82 +434,12 @@ namespace Rhino.Geometry
     Point3d m_origin;
     Vector3d m_x, m_y, m_z;
 
-    // Frame with the given normal. The x-axis is a perpendicular built from the normal's two largest
-    // components i, j (x[i] = -n[j], x[j] = n[i]), so +Z gives X = (1,0,0), Y = (0,1,0); y = z cross x.
-    public Plane(Point3d origin, Vector3d normal)
-    {
-      m_origin = origin;
-      var z = normal;
-      if (!z.Unitize()) { m_x = m_y = m_z = Vector3d.Zero; return; }
-      double ax = Math.Abs(z.X), ay = Math.Abs(z.Y), az = Math.Abs(z.Z);
-      var n = new[] { z.X, z.Y, z.Z };
-      int i, j;
-      if (ay > ax)
-      {
-        if (az > ay) { i = 2; j = 1; }
-        else if (az >= ax) { i = 1; j = 2; }
-        else { i = 1; j = 0; }
-      }
-      else if (az > ax) { i = 2; j = 0; }
-      else if (az > ay) { i = 0; j = 2; }
-      else { i = 0; j = 1; }
-      var c = new double[3];
-      c[i] = 0.0 - n[j]; c[j] = n[i]; // 0.0 - n keeps +0 rather than -0
-      var x = new Vector3d(c[0], c[1], c[2]);
-      x.Unitize();
-      m_x = x; m_z = z; m_y = Vector3d.CrossProduct(z, x);
-      m_y.Unitize();
-    }
-
-    // Frame from two directions: x is unitized, y is made perpendicular to x (Gram-Schmidt), z = x cross y.
-    public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
-    {
-      m_origin = origin;
-      var x = xDirection;
-      var y = yDirection;
-      if (!x.Unitize()) { m_x = m_y = m_z = Vector3d.Zero; return; }
-      y = y - (y * x) * x;
-      if (!y.Unitize()) { m_x = m_y = m_z = Vector3d.Zero; return; }
-      m_x = x; m_y = y; m_z = Vector3d.CrossProduct(x, y);
-      m_z.Unitize();
-    }
-
-    public Point3d Origin { get { return m_origin; } set { m_origin = value; } }
-    public Vector3d XAxis { get { return m_x; } set { m_x = value; } }
-    public Vector3d YAxis { get { return m_y; } set { m_y = value; } }
-    public Vector3d ZAxis { get { return m_z; } set { m_z = value; } }
     public Vector3d Normal { get { return m_z; } }
 
     public static Plane WorldXY { get { return Frame(new Vector3d(1, 0, 0), new Vector3d(0, 1, 0), new Vector3d(0, 0, 1)); } }
-    public static Plane WorldYZ { get { return Frame(new Vector3d(0, 1, 0), new Vector3d(0, 0, 1), new Vector3d(1, 0, 0)); } }
-    public static Plane WorldZX { get { return Frame(new Vector3d(0, 0, 1), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0)); } }
     static Plane Frame(Vector3d x, Vector3d y, Vector3d z)
     {
       var p = new Plane(); p.m_origin = Point3d.Origin; p.m_x = x; p.m_y = y; p.m_z = z; return p;
-    }
-
-    // Valid origin and a right-handed orthonormal frame (within 1e-8).
-    public bool IsValid
-    {
-      get
-      {
-        const double tol = 1e-8;
-        if (!m_origin.IsValid || !m_x.IsValid || !m_y.IsValid || !m_z.IsValid) return false;
-        if (Math.Abs(m_x.Length - 1) > tol || Math.Abs(m_y.Length - 1) > tol || Math.Abs(m_z.Length - 1) > tol) return false;
-        if (Math.Abs(m_x * m_y) > tol || Math.Abs(m_y * m_z) > tol || Math.Abs(m_z * m_x) > tol) return false;
-        return (Vector3d.CrossProduct(m_x, m_y) - m_z).Length <= 1e-6;
-      }
-    }
-
-    public Point3d PointAt(double u, double v) { return m_origin + u * m_x + v * m_y; }
-    public Point3d ClosestPoint(Point3d testPoint) { return testPoint - DistanceTo(testPoint) * m_z; }
-    public double DistanceTo(Point3d testPoint) { return (testPoint - m_origin) * m_z; }
-
-    public bool RemapToPlaneSpace(Point3d ptSample, out Point3d ptPlane)
-    {
-      var d = ptSample - m_origin;
-      ptPlane = new Point3d(d * m_x, d * m_y, d * m_z);
-      return IsValid && ptSample.IsValid;
     }
   }
 
@@ -759,27 +451,6 @@ namespace Rhino.Geometry
     public Sphere(Point3d center, double radius) { m_center = center; m_radius = radius; }
     public Point3d Center { get { return m_center; } set { m_center = value; } }
     public double Radius { get { return m_radius; } set { m_radius = value; } }
-    public bool IsValid { get { return m_center.IsValid && m_radius > 0 && !double.IsInfinity(m_radius); } }
-    public BoundingBox BoundingBox
-    {
-      get
-      {
-        var r = new Vector3d(m_radius, m_radius, m_radius);
-        return new BoundingBox(m_center - r, m_center + r);
-      }
-    }
-  }
-
-  public struct Interval
-  {
-    double m_t0, m_t1;
-    public Interval(double t0, double t1) { m_t0 = t0; m_t1 = t1; }
-    public double T0 { get { return m_t0; } set { m_t0 = value; } }
-    public double T1 { get { return m_t1; } set { m_t1 = value; } }
-    public double Min { get { return Math.Min(m_t0, m_t1); } }
-    public double Max { get { return Math.Max(m_t0, m_t1); } }
-    public double Length { get { return m_t1 - m_t0; } }
-    public bool IncludesParameter(double t) { return t >= Min && t <= Max; }
   }
 
   public struct IndexPair
