@@ -74,8 +74,6 @@ namespace Rhino.Input.Custom
 
   public class OptionInteger : IDisposable
   {
-    public OptionInteger(int initialValue) : this(initialValue, int.MinValue, int.MaxValue) { }
-
     public OptionInteger(int initialValue, int lowerLimit, int upperLimit)
     {
       CurrentValue = initialValue;
@@ -122,7 +120,6 @@ namespace Rhino.Input.Custom
 
     public int Index { get; internal set; }
     public string EnglishName { get; internal set; }
-    public string LocalName => EnglishName;
 
     /// <summary>The value chosen for a list option; -1 for other options.</summary>
     public int CurrentListOptionIndex => OptionKind == Kind.List ? ListIndex : -1;
@@ -157,7 +154,6 @@ namespace Rhino.Input.Custom
     public void AcceptNumber(bool enable, bool acceptZero) => m_accept_number = enable;
 
     internal bool AcceptsNothing => m_accept_nothing;
-    internal bool AcceptsNumber => m_accept_number;
 
     #region options
     int Add(CommandLineOption option)

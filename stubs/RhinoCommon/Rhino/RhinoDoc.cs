@@ -78,11 +78,6 @@ namespace Rhino.DocObjects.Tables
       m_doc = doc;
     }
 
-    public int Count
-    {
-      get { lock (m_objects) return m_objects.Count; }
-    }
-
     public IEnumerator<RhinoObject> GetEnumerator()
     {
       lock (m_objects)
