@@ -431,16 +431,11 @@ namespace Rhino.Geometry
 
   public struct Plane
   {
-    Point3d m_origin;
-    Vector3d m_x, m_y, m_z;
+    Vector3d m_z;
 
     public Vector3d Normal { get { return m_z; } }
 
-    public static Plane WorldXY { get { return Frame(new Vector3d(1, 0, 0), new Vector3d(0, 1, 0), new Vector3d(0, 0, 1)); } }
-    static Plane Frame(Vector3d x, Vector3d y, Vector3d z)
-    {
-      var p = new Plane(); p.m_origin = Point3d.Origin; p.m_x = x; p.m_y = y; p.m_z = z; return p;
-    }
+    public static Plane WorldXY { get { var p = new Plane(); p.m_z = new Vector3d(0, 0, 1); return p; } }
   }
 
   public struct Sphere

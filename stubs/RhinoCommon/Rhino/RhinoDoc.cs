@@ -257,11 +257,8 @@ namespace Rhino.DocObjects.Tables
 
   public class ViewTable
   {
-    readonly RhinoDoc m_doc;
-
     internal ViewTable(RhinoDoc doc)
     {
-      m_doc = doc;
       ActiveView = new RhinoView(doc);
     }
 
