@@ -202,6 +202,50 @@ namespace Rhino.Geometry
         yield return new[] { m_vertices[f.A], m_vertices[f.C], m_vertices[f.D] };
     }
 
+    /// <summary>The face nearest to the point, and the closest point on it.</summary>
+    internal int ClosestFace(Point3d point, out Point3d closest)
+    {
+      int best = -1;
+      closest = Point3d.Unset;
+      double distance = double.MaxValue;
+      for (int f = 0; f < m_faces.Count; f++)
+        foreach (Point3d[] t in FaceTriangles(f))
+        {
+          Point3d q = TriangleMath.ClosestPoint(point, t[0], t[1], t[2]);
+          if (q.DistanceTo(point) < distance)
+          {
+            distance = q.DistanceTo(point);
+            closest = q;
+            best = f;
+          }
+        }
+      return best;
+    }
+
+    /// <summary>Labels the faces marked -1 by edge-connected region, not across barrier edges; returns the count.</summary>
+    internal int Regions(int[] label, bool[] barrier, int count)
+    {
+      MeshTopology top = Topology;
+      for (int s = 0; s < label.Length; s++)
+      {
+        if (label[s] != -1)
+          continue;
+        var stack = new Stack<int>(new[] { s });
+        label[s] = count;
+        while (stack.Count > 0)
+          foreach (int e in top.FaceEdges[stack.Pop()])
+            if (barrier == null || !barrier[e])
+              foreach (int g in top.EdgeFaces[e])
+                if (label[g] == -1)
+                {
+                  label[g] = count;
+                  stack.Push(g);
+                }
+        count++;
+      }
+      return count;
+    }
+
     /// <summary>A new mesh with the given faces of this one, and only the vertices they use.</summary>
     internal Mesh SubMesh(IEnumerable<int> faces)
     {

@@ -82,13 +82,9 @@ namespace Rhino.Geometry
     /// <summary>Faces grouped by edges (with manifoldOnly, only edges with exactly two faces).</summary>
     internal List<List<int>> Pieces(bool manifoldOnly)
     {
-      MeshTopology t = Topology;
-      int[] parent = Enumerable.Range(0, m_faces.Count).ToArray();
-      foreach (List<int> faces in t.EdgeFaces)
-        if (!manifoldOnly || faces.Count == 2)
-          foreach (int f in faces)
-            parent[Find(parent, f)] = Find(parent, faces[0]);
-      return Enumerable.Range(0, m_faces.Count).GroupBy(f => Find(parent, f)).Select(g => g.ToList()).ToList();
+      int[] label = Enumerable.Repeat(-1, m_faces.Count).ToArray();
+      Regions(label, manifoldOnly ? Topology.EdgeFaces.Select(faces => faces.Count != 2).ToArray() : null, 0);
+      return Enumerable.Range(0, m_faces.Count).GroupBy(f => label[f]).Select(g => g.ToList()).ToList();
     }
 
     /// <summary>Makes the faces of each piece agree across their edges; closed pieces face out.</summary>
@@ -329,28 +325,8 @@ namespace Rhino.Geometry
 
     public Point3d ClosestPoint(Point3d testPoint)
     {
-      Point3d best = Point3d.Unset;
-      for (int f = 0; f < m_faces.Count; f++)
-        foreach (Point3d[] t in FaceTriangles(f))
-        {
-          Point3d q = ClosestOnTriangle(t, testPoint);
-          if (!best.IsValid || q.DistanceTo(testPoint) < best.DistanceTo(testPoint))
-            best = q;
-        }
-      return best;
-    }
-
-    static Point3d ClosestOnTriangle(Point3d[] t, Point3d p)
-    {
-      Vector3d n = Vector3d.CrossProduct(t[1] - t[0], t[2] - t[0]);
-      if (n.Unitize())
-      {
-        Point3d q = p - n * ((p - t[0]) * n);
-        if (Enumerable.Range(0, 3).All(i => Vector3d.CrossProduct(t[(i + 1) % 3] - t[i], q - t[i]) * n >= 0))
-          return q;
-      }
-      return Enumerable.Range(0, 3).Select(i => new Line(t[i], t[(i + 1) % 3]).ClosestPoint(p, true))
-        .OrderBy(q => q.DistanceTo(p)).First();
+      ClosestFace(testPoint, out Point3d closest);
+      return closest;
     }
 
     public bool GetSelfIntersections(double tolerance, out Polyline[] intersections, bool overlapsPolylines,

@@ -482,65 +482,6 @@ namespace Rhino.Geometry
       return top.Edges.Count == 0 ? 1 : top.Edges.Average(e => top.TopologyPoints[e.I].DistanceTo(top.TopologyPoints[e.J]));
     }
 
-    /// <summary>The face nearest to the point, and the closest point on it.</summary>
-    int ClosestFace(Point3d point, out Point3d closest)
-    {
-      int best = -1;
-      closest = Point3d.Unset;
-      double distance = double.MaxValue;
-      for (int f = 0; f < m_faces.Count; f++)
-        foreach (Point3d[] t in FaceTriangles(f))
-        {
-          Point3d q = ClosestOnTriangle(point, t[0], t[1], t[2]);
-          if (q.DistanceTo(point) < distance)
-          {
-            distance = q.DistanceTo(point);
-            closest = q;
-            best = f;
-          }
-        }
-      return best;
-    }
-
-    static Point3d ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c)
-    {
-      Vector3d ab = b - a, ac = c - a, ap = p - a, bp = p - b, cp = p - c;
-      double d1 = ab * ap, d2 = ac * ap, d3 = ab * bp, d4 = ac * bp, d5 = ab * cp, d6 = ac * cp;
-      if (d1 <= 0 && d2 <= 0) return a;
-      if (d3 >= 0 && d4 <= d3) return b;
-      if (d6 >= 0 && d5 <= d6) return c;
-      double vc = d1 * d4 - d3 * d2, vb = d5 * d2 - d1 * d6, va = d3 * d6 - d5 * d4;
-      if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
-      if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
-      if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * ((d4 - d3) / (d4 - d3 + d5 - d6));
-      double den = 1 / (va + vb + vc);
-      return a + ab * (vb * den) + ac * (vc * den);
-    }
-
-    /// <summary>Labels the faces marked -1 by edge-connected region, not across barrier edges; returns the count.</summary>
-    int Regions(int[] label, bool[] barrier, int count)
-    {
-      MeshTopology top = Topology;
-      for (int s = 0; s < label.Length; s++)
-      {
-        if (label[s] != -1)
-          continue;
-        var stack = new Stack<int>(new[] { s });
-        label[s] = count;
-        while (stack.Count > 0)
-          foreach (int e in top.FaceEdges[stack.Pop()])
-            if (barrier == null || !barrier[e])
-              foreach (int g in top.EdgeFaces[e])
-                if (label[g] == -1)
-                {
-                  label[g] = count;
-                  stack.Push(g);
-                }
-        count++;
-      }
-      return count;
-    }
-
     Mesh[] Pieces(bool[] barrier)
     {
       int[] label = Enumerable.Repeat(-1, m_faces.Count).ToArray();

@@ -30,6 +30,22 @@ namespace Rhino.Geometry
       return true;
     }
 
+    /// <summary>The point of the triangle closest to p.</summary>
+    public static Point3d ClosestPoint(Point3d p, Point3d a, Point3d b, Point3d c)
+    {
+      Vector3d ab = b - a, ac = c - a, ap = p - a, bp = p - b, cp = p - c;
+      double d1 = ab * ap, d2 = ac * ap, d3 = ab * bp, d4 = ac * bp, d5 = ab * cp, d6 = ac * cp;
+      if (d1 <= 0 && d2 <= 0) return a;
+      if (d3 >= 0 && d4 <= d3) return b;
+      if (d6 >= 0 && d5 <= d6) return c;
+      double vc = d1 * d4 - d3 * d2, vb = d5 * d2 - d1 * d6, va = d3 * d6 - d5 * d4;
+      if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
+      if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
+      if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * ((d4 - d3) / (d4 - d3 + d5 - d6));
+      double den = 1 / (va + vb + vc);
+      return a + ab * (vb * den) + ac * (vc * den);
+    }
+
     /// <summary>Parameters along the line where it crosses the mesh's faces, sorted.</summary>
     public static List<double> LineHits(Mesh mesh, Line line)
     {
