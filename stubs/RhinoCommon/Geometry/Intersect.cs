@@ -100,7 +100,7 @@ namespace Rhino.Geometry.Intersect
         Mesh a = pairs[p].Item1;
         if (!overlapping.ContainsKey(a))
           overlapping[a] = new HashSet<int>();
-        Cross(a, pairs[p].Item2, tolerance, segments, overlapsPolylines || overlapsMesh ? overlapping[a] : null, cancel,
+        Cross(a, pairs[p].Item2, tolerance, (i, j, segment) => segments.Add(segment), overlapsPolylines || overlapsMesh ? overlapping[a] : null, cancel,
           x => progress?.Report((p + x) / pairs.Count));
       }
       if (cancel.IsCancellationRequested)
@@ -126,7 +126,11 @@ namespace Rhino.Geometry.Intersect
       return true;
     }
 
-    static void Cross(Mesh a, Mesh b, double tolerance, List<Line> segments, HashSet<int> overlapping,
+    /// <summary>
+    /// Hands each crossing of a face i of a with a face j of b, with its segment, to crossed; with
+    /// a mesh and itself, faces that share a vertex are left out.
+    /// </summary>
+    internal static void Cross(Mesh a, Mesh b, double tolerance, Action<int, int, Line> crossed, HashSet<int> overlapping,
       CancellationToken cancel, Action<double> report)
     {
       bool self = ReferenceEquals(a, b);
@@ -152,7 +156,7 @@ namespace Rhino.Geometry.Intersect
           foreach (Point3d[] s in ta[i])
             foreach (Point3d[] t in tb[j])
               if (TriangleMath.TriangleTriangle(s, t, tolerance, out Line segment))
-                segments.Add(segment);
+                crossed(i, j, segment);
               else if (overlapping != null && CoplanarOverlap(s, t, tolerance))
                 overlapping.Add(i);
         }

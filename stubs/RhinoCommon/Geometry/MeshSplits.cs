@@ -226,27 +226,15 @@ namespace Rhino.Geometry
       // Faces that cross a face they share no vertex with are the seam.
       MeshTopology top = Topology;
       int n = m_faces.Count;
-      var boxes = new BoundingBox[n];
-      var tris = new Point3d[n][][];
-      var corners = new int[n][];
-      for (int f = 0; f < n; f++)
-      {
-        boxes[f] = new BoundingBox(FacePoints(f));
-        boxes[f].Inflate(tolerance);
-        tris[f] = FaceTriangles(f).ToArray();
-        corners[f] = m_faces[f].Corners.Select(v => top.VertexToTopology[v]).ToArray();
-      }
       var label = new int[n];
-      for (int f = 0; f < n; f++)
+      Intersect.Intersection.Cross(this, this, tolerance, (f, g, segment) =>
       {
-        if (cancel.IsCancellationRequested)
-          return null;
-        for (int g = f + 1; g < n; g++)
-          if ((label[f] == 0 || label[g] == 0) && BoundingBox.Intersection(boxes[f], boxes[g]).IsValid && !corners[f].Intersect(corners[g]).Any() &&
-              tris[f].Any(t1 => tris[g].Any(t2 => TriangleMath.TriangleTriangle(t1, t2, tolerance, out Line s) && s.Length > tolerance)))
-            label[f] = label[g] = -2;
-        progress?.Report((f + 1.0) / n);
-      }
+        if (segment.Length > tolerance)
+          label[f] = label[g] = -2;
+      }, null, cancel, x => progress?.Report(x));
+      if (cancel.IsCancellationRequested)
+        return null;
+      progress?.Report(1.0);
       for (int f = 0; f < n; f++)
         label[f] = label[f] == -2 ? -2 : -1;
       int count = Regions(label, null, 0);
