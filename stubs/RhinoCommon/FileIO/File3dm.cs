@@ -2,9 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -35,13 +33,7 @@ namespace Rhino.FileIO
       foreach (var item in Objects.Items)
       {
         text.AppendLine("o " + item.Item1.GetType().Name.ToLowerInvariant() + " layer " + AllLayers.FindIndex(item.Item2)?.Name);
-        Point3d[] points = item.Item1 is Mesh mesh ? mesh.m_vertices.ToArray() : ((Curve)item.Item1).TryGetPolyline(out Polyline polyline) ? polyline.ToArray() : new Point3d[0];
-        foreach (Point3d p in points)
-          text.AppendLine(string.Format(CultureInfo.InvariantCulture, "v {0:R} {1:R} {2:R}", p.X, p.Y, p.Z));
-        IEnumerable<int[]> lines = item.Item1 is Mesh faces ? faces.m_faces.Select(f => f.Corners) : new[] { Enumerable.Range(0, points.Length).ToArray() };
-        foreach (int[] line in lines)
-          text.AppendLine((item.Item1 is Mesh ? "f " : "l ") + string.Join(" ", line.Select(i => (i + base_index).ToString(CultureInfo.InvariantCulture))));
-        base_index += points.Length;
+        base_index = Runtime.HostCommands.AppendObj(text, item.Item1, base_index);
       }
       File.WriteAllText(path, text.ToString());
       return true;

@@ -140,6 +140,37 @@ namespace Rhino.Runtime
     static string Format(Point3d p) =>
       string.Format(g_invariant, "{0:R} {1:R} {2:R}", p.X, p.Y, p.Z);
 
+    /// <summary>
+    /// Appends the OBJ lines of a mesh or control net, polyline or point whose vertices are
+    /// numbered from baseIndex; returns the number after them.
+    /// </summary>
+    internal static int AppendObj(StringBuilder text, GeometryBase geometry, int baseIndex)
+    {
+      Mesh net = geometry as Mesh ?? geometry?.ControlNet();
+      if (net != null)
+      {
+        for (int i = 0; i < net.Vertices.Count; i++)
+          text.AppendLine("v " + Format(net.Vertices.Point3dAt(i)));
+        foreach (MeshFace f in net.Faces)
+          text.AppendLine("f " + string.Join(" ", f.Corners.Select(i => (i + baseIndex).ToString(g_invariant))));
+        return baseIndex + net.Vertices.Count;
+      }
+      if (geometry is Curve curve && curve.TryGetPolyline(out Polyline polyline))
+      {
+        foreach (Point3d p in polyline)
+          text.AppendLine("v " + Format(p));
+        text.AppendLine("l " + string.Join(" ", Enumerable.Range(baseIndex, polyline.Count).Select(i => i.ToString(g_invariant))));
+        return baseIndex + polyline.Count;
+      }
+      if (geometry is Point point)
+      {
+        text.AppendLine("v " + Format(point.Location));
+        text.AppendLine("p " + baseIndex.ToString(g_invariant));
+        return baseIndex + 1;
+      }
+      return baseIndex;
+    }
+
     /// <summary>Writes every object: meshes, control nets, polylines and points.</summary>
     internal static Result Export(RhinoDoc doc, string path)
     {
@@ -149,31 +180,7 @@ namespace Rhino.Runtime
       {
         number++;
         text.AppendLine("o " + (string.IsNullOrEmpty(obj.Attributes.Name) ? "object" + number.ToString(g_invariant) : obj.Attributes.Name));
-        Mesh net = obj.Geometry as Mesh ?? obj.Geometry?.ControlNet();
-        if (net != null)
-        {
-          for (int i = 0; i < net.Vertices.Count; i++)
-            text.AppendLine("v " + Format(net.Vertices.Point3dAt(i)));
-          foreach (MeshFace f in net.Faces)
-          {
-            int[] ids = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
-            text.AppendLine("f " + string.Join(" ", ids.Select(i => (i + base_index).ToString(g_invariant))));
-          }
-          base_index += net.Vertices.Count;
-        }
-        else if (obj.Geometry is Curve curve && curve.TryGetPolyline(out Polyline polyline))
-        {
-          foreach (Point3d p in polyline)
-            text.AppendLine("v " + Format(p));
-          text.AppendLine("l " + string.Join(" ", Enumerable.Range(base_index, polyline.Count).Select(i => i.ToString(g_invariant))));
-          base_index += polyline.Count;
-        }
-        else if (obj.Geometry is Point point)
-        {
-          text.AppendLine("v " + Format(point.Location));
-          text.AppendLine("p " + base_index.ToString(g_invariant));
-          base_index++;
-        }
+        base_index = AppendObj(text, obj.Geometry, base_index);
       }
       File.WriteAllText(path, text.ToString());
       RhinoApp.WriteLine("Exported {0} objects to {1}.", number, Path.GetFileName(path));
