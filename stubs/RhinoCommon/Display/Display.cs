@@ -273,28 +273,15 @@ namespace Rhino.Display
   /// <summary>Draws into every view while it is enabled.</summary>
   public abstract class DisplayConduit
   {
-    static readonly List<DisplayConduit> g_enabled = new List<DisplayConduit>();
-    bool m_enabled;
+    static readonly Runtime.EnabledList<DisplayConduit> g_enabled = new Runtime.EnabledList<DisplayConduit>();
 
     public bool Enabled
     {
-      get => m_enabled;
-      set
-      {
-        m_enabled = value;
-        lock (g_enabled)
-        {
-          g_enabled.Remove(this);
-          if (value)
-            g_enabled.Add(this);
-        }
-      }
+      get => g_enabled.Contains(this);
+      set => g_enabled.Set(this, value);
     }
 
-    internal static DisplayConduit[] EnabledConduits
-    {
-      get { lock (g_enabled) return g_enabled.ToArray(); }
-    }
+    internal static DisplayConduit[] EnabledConduits => g_enabled.ToArray();
 
     internal void Bounds(CalculateBoundingBoxEventArgs e) => CalculateBoundingBox(e);
     internal void PostDraw(DrawEventArgs e) => PostDrawObjects(e);

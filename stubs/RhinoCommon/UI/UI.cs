@@ -75,22 +75,12 @@ namespace Rhino.UI
   /// <summary>Gets the mouse events of the views while it is enabled.</summary>
   public abstract class MouseCallback
   {
-    static readonly List<MouseCallback> g_enabled = new List<MouseCallback>();
-    bool m_enabled;
+    static readonly Runtime.EnabledList<MouseCallback> g_enabled = new Runtime.EnabledList<MouseCallback>();
 
     public bool Enabled
     {
-      get => m_enabled;
-      set
-      {
-        m_enabled = value;
-        lock (g_enabled)
-        {
-          g_enabled.Remove(this);
-          if (value)
-            g_enabled.Add(this);
-        }
-      }
+      get => g_enabled.Contains(this);
+      set => g_enabled.Set(this, value);
     }
 
     protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
@@ -102,10 +92,7 @@ namespace Rhino.UI
     /// <summary>Hands a view's mouse event to every enabled callback; true if one cancelled it.</summary>
     internal static bool Raise(EventKind kind, MouseCallbackEventArgs e)
     {
-      MouseCallback[] callbacks;
-      lock (g_enabled)
-        callbacks = g_enabled.ToArray();
-      foreach (MouseCallback callback in callbacks)
+      foreach (MouseCallback callback in g_enabled.ToArray())
       {
         if (kind == EventKind.Move)
           callback.OnMouseMove(e);
