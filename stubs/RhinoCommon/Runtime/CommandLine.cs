@@ -61,40 +61,42 @@ namespace Rhino.Runtime
     internal static string NextToken(string prompt)
     {
       string token = null;
-      bool echo = false, read = false;
-      lock (g_sources)
+      bool echo = false;
+      while (token == null)
       {
-        for (int i = g_sources.Count - 1; i >= 0 && token == null; i--)
+        Source source;
+        lock (g_sources)
+          source = g_sources.LastOrDefault(s => s.Tokens.Count > 0 || s.Reader != null);
+        if (source == null)
+          return null;
+        bool read = false;
+        if (source.Tokens.Count == 0)
         {
-          Source source = g_sources[i];
-          if (source.Tokens.Count == 0 && source.Reader != null)
+          // Typed input is read outside the lock, so that the view's window can run scripts meanwhile.
+          if (!Console.IsInputRedirected)
+            RhinoApp.Write(prompt + " ");
+          string line = source.Reader.ReadLine();
+          if (line == null)
           {
-            if (!Console.IsInputRedirected)
-              RhinoApp.Write(prompt + " ");
-            System.Threading.Monitor.Exit(g_sources);
-            string line;
-            try { line = source.Reader.ReadLine(); } finally { System.Threading.Monitor.Enter(g_sources); }
-            if (line == null)
-            {
-              g_end_of_input = true;
-              return null;
-            }
-            read = !Console.IsInputRedirected;
-            List<string> tokens = Tokenize(line);
-            if (tokens.Count == 0)
-              tokens.Add(Enter);
+            g_end_of_input = true;
+            return null;
+          }
+          read = !Console.IsInputRedirected;
+          List<string> tokens = Tokenize(line);
+          if (tokens.Count == 0)
+            tokens.Add(Enter);
+          lock (g_sources)
             foreach (string t in tokens)
               source.Tokens.Enqueue(t);
-          }
-          if (source.Tokens.Count > 0)
-          {
-            token = source.Tokens.Dequeue();
-            echo = source.Echo && !(read && source.Tokens.Count == 0);
-          }
+        }
+        lock (g_sources)
+        {
+          if (source.Tokens.Count == 0)
+            continue;
+          token = source.Tokens.Dequeue();
+          echo = source.Echo && !(read && source.Tokens.Count == 0);
         }
       }
-      if (token == null)
-        return null;
       if (echo)
         RhinoApp.WriteLine(prompt + " " + (token.Length == 0 ? "_Enter" : token));
       if (token.Equals("_Enter", StringComparison.OrdinalIgnoreCase))
