@@ -426,7 +426,7 @@ namespace MeshCommands
                     if (co_actualIndex == -1)
                     {
                         X.Add(extrameshes[i]);
-                        X_to_extrameshesMap.Add(i);
+                        X_to_extrameshesMap.Add(X.Count - 1 - meshes.Count);
                     }
                     else
                     {

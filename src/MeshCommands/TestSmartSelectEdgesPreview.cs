@@ -22,8 +22,8 @@ namespace MeshCommands
       if (e.CtrlKeyDown && e.ShiftKeyDown && e.MouseButton == MouseButton.Left)
       {
         Rhino.RhinoApp.RunScript("TestSmartSelect_Edges_Select", false);
+        e.Cancel = true;
       }
-      e.Cancel = true;
       e.View.Redraw();
     }
   }

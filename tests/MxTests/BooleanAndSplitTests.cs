@@ -90,9 +90,11 @@ namespace MxTests
       Import(ObjSheet("P", -0.5, 1.5, -0.5, 1.5, 0.4, 3));
       StringAssert.Contains("One mesh was split into a total of 2 meshes.", Run("MeshSplit Tolerance=Auto CoplanarFaces=Keep CompleteOpenCuts=No C _Enter P _Enter"));
       CollectionAssert.AreEquivalent(new[] { "P faces=9 open", "C faces=84 open", "C faces=132 open" }, Meshes(Run("List")));
-      // A curve cuts as its extrusion along the view's construction plane normal.
-      Import(ObjBox("D", 5, 0, 0, 6, 1, 1, 6) + "o K\nv 4.5 0.45 0.5\nv 6.5 0.6 0.5\nl 295 296\n");
-      StringAssert.Contains("One mesh was split into a total of 2 meshes.", Run("MeshSplit D _Enter K _Enter"));
+      // A curve cuts as its extrusion along the view's construction plane normal; a mesh that needs
+      // a clean-up may be split and cut as well, and the cutters after it keep their own clean-up.
+      Import(ObjBox("D", 5, 0, 0, 6, 1, 1, 6) + "o K\nv 4.5 0.45 0.5\nv 6.5 0.6 0.5\nl 295 296\n" +
+        "o bad\nv 8 0 0\nv 9 0 0\nv 8 1 0\nv 9 .0002 0\nf 297 298 299\nf 298 300 299\n");
+      StringAssert.Contains("2 meshes were split into a total of 2 meshes.", Run("MeshSplit D bad _Enter bad K _Enter"));
     }
 
     [Test]

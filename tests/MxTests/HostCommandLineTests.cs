@@ -4,14 +4,14 @@ namespace MxTests
 {
   public class HostCommandLineTests : HostTest
   {
-    [Test]
-    public void TestMXDebugSetsTheChosenOptionAndRefusesUnknownNumbers()
+    [TestCase(19)]
+    public void TestMXDebugSetsTheChosenOptionAndRefusesUnknownNumbers(int unknown)
     {
       string output = Run("TestMXDebug 3 True");
       StringAssert.Contains("3: Dike (now Off)", output);
       StringAssert.Contains("Debug option 3/'Dike' was False and is now set to True.", output);
       StringAssert.Contains("3: Dike (now On)", Run("TestMXDebug 3 False"));
-      StringAssert.Contains("Option number 19 is unknown.", Run("TestMXDebug 19"));
+      StringAssert.Contains("Option number " + unknown + " is unknown.", Run("TestMXDebug " + unknown));
     }
 
     [Test]

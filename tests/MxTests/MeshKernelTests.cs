@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using MeshCommands;
 using NUnit.Framework;
 using Rhino.DocObjects;
@@ -75,6 +76,40 @@ namespace MxTests
       var mesh = (Mesh)All(ObjectType.Mesh).Single().Geometry;
       mesh.GetSelfIntersections(0.0005, out Polyline[] tangles, true, out Polyline[] overlaps, false, out _, null, default, null);
       Assert.That(tangles.Length + overlaps.Length, Is.EqualTo(0));
+    }
+
+    [Test]
+    public void MeshUntangleGathersTheBoxesOfAChainOfTanglesIntoOne()
+    {
+      // A sheet of 8 x 8 quads crossed by five flaps; the boxes around their tangles, in the
+      // order of their corners, overlap as 1-4, 2-3, 2-4 and 4-5.
+      var obj = new StringBuilder("o sheet\n");
+      for (int v = 0; v < 81; v++)
+        obj.AppendLine($"v {v % 9} {v / 9} 0");
+      for (int f = 0; f < 64; f++)
+      {
+        int a = f / 8 * 9 + f % 8 + 1;
+        obj.AppendLine($"f {a} {a + 1} {a + 10} {a + 9}");
+      }
+      // Each flap: x from, x to, y.
+      string[] flaps = { "2.32 3.12 4.72", "2.52 3.32 3.52", "2.72 3.52 2.8", "3.72 4.52 4.12", "4.92 5.72 4.12" };
+      for (int k = 0; k < 5; k++)
+      {
+        string[] p = flaps[k].Split(' ');
+        obj.Append($"v {p[0]} {p[2]} -.4\nv {p[1]} {p[2]} -.4\nv {p[1]} {p[2]} .4\nv {p[0]} {p[2]} .4\nf {82 + 4 * k} {83 + 4 * k} {84 + 4 * k} {85 + 4 * k}\n");
+      }
+      Import(obj.ToString());
+      Run("TestMXDebug 18 True");
+      try
+      {
+        StringAssert.Contains("No tangles (self intersections) detected", Run("MeshUntangle sheet"));
+      }
+      finally
+      {
+        Run("TestMXDebug 18 False");
+      }
+      Assert.That(All(ObjectType.Brep).Count, Is.EqualTo(1), "one box around the whole chain");
+      Assert.That(((Mesh)All(ObjectType.Mesh).Single().Geometry).Faces.Count, Is.EqualTo(62));
     }
 
     [Test]

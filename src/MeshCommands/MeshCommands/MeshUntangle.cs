@@ -224,13 +224,25 @@ namespace MeshCommands
           }
           else if (containsA && containsB)
           {
-            dict[a].UnionWith(dict[b]);
-            sets.Remove(dict[b]);
+            var setB = dict[b];
+            if (setB != dict[a])
+            {
+              dict[a].UnionWith(setB);
+              sets.Remove(setB);
+              foreach (int id in setB)
+                dict[id] = dict[a];
+            }
           }
           else if (containsA)
+          {
             dict[a].Add(b);
+            dict.Add(b, dict[a]);
+          }
           else
+          {
             dict[b].Add(a);
+            dict.Add(a, dict[b]);
+          }
         }, null);
       }
       rtree.Dispose();

@@ -111,8 +111,8 @@ namespace MeshCommands
             string fullname;
             if (child.Name == "test-suite")
             {
-              fullname = child.Attribute("fullname").Value + "suite";
-              string suiteName = ShortenNameForRhinoCLI(fullname);
+              fullname = child.Attribute("fullname").Value;
+              string suiteName = ShortenNameForRhinoCLI(fullname + "suite");
               test_case_choices.Add(option_case.AddOption(suiteName));
               test_names.Add(fullname);
 

@@ -22,13 +22,7 @@ namespace MxTests.RhinoRunner
 
     public string RunTests() => m_controller.RunTests("<filter/>");
 
-    /// <summary>Runs one test or suite; the command names a parameterised test's suite with "suite" appended.</summary>
-    public string RunTestByName(string fullname)
-    {
-      var names = new XElement("or", new XElement("test", fullname));
-      if (fullname.EndsWith("suite", StringComparison.Ordinal))
-        names.Add(new XElement("test", fullname.Substring(0, fullname.Length - 5)));
-      return m_controller.RunTests(new XElement("filter", names).ToString());
-    }
+    /// <summary>Runs one test or suite, by its full name.</summary>
+    public string RunTestByName(string fullname) => m_controller.RunTests(new XElement("filter", new XElement("test", fullname)).ToString());
   }
 }
