@@ -78,6 +78,19 @@ namespace MxTests
       }
     }
 
+    /// <summary>OBJ text of a flat n x n grid of unit quads at z = 0, named "grid".</summary>
+    protected static string Grid(int n)
+    {
+      var text = new StringBuilder("o grid\n");
+      for (int j = 0; j <= n; j++)
+        for (int i = 0; i <= n; i++)
+          text.AppendLine($"v {i} {j} 0");
+      for (int j = 0; j < n; j++)
+        for (int i = 0; i < n; i++)
+          text.AppendLine($"f {j * (n + 1) + i + 1} {j * (n + 1) + i + 2} {(j + 1) * (n + 1) + i + 2} {(j + 1) * (n + 1) + i + 1}");
+      return text.ToString();
+    }
+
     /// <summary>OBJ text of a closed box, its faces split n times along each side, facing out.</summary>
     protected static string ObjBox(string name, double x0, double y0, double z0, double x1, double y1, double z1, int n = 1)
     {

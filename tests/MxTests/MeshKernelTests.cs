@@ -83,14 +83,7 @@ namespace MxTests
     {
       // A sheet of 8 x 8 quads crossed by five flaps; the boxes around their tangles, in the
       // order of their corners, overlap as 1-4, 2-3, 2-4 and 4-5.
-      var obj = new StringBuilder("o sheet\n");
-      for (int v = 0; v < 81; v++)
-        obj.AppendLine($"v {v % 9} {v / 9} 0");
-      for (int f = 0; f < 64; f++)
-      {
-        int a = f / 8 * 9 + f % 8 + 1;
-        obj.AppendLine($"f {a} {a + 1} {a + 10} {a + 9}");
-      }
+      var obj = new StringBuilder(Grid(8));
       // Each flap: x from, x to, y.
       string[] flaps = { "2.32 3.12 4.72", "2.52 3.32 3.52", "2.72 3.52 2.8", "3.72 4.52 4.12", "4.92 5.72 4.12" };
       for (int k = 0; k < 5; k++)
@@ -102,7 +95,7 @@ namespace MxTests
       Run("TestMXDebug 18 True");
       try
       {
-        StringAssert.Contains("No tangles (self intersections) detected", Run("MeshUntangle sheet"));
+        StringAssert.Contains("No tangles (self intersections) detected", Run("MeshUntangle grid"));
       }
       finally
       {

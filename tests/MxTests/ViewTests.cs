@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using NUnit.Framework;
 using Rhino.Display;
@@ -15,18 +14,6 @@ namespace MxTests
   /// <summary>The view's window, its mouse and the dialogs, used on the X display through xdotool.</summary>
   public class ViewTests : HostTest
   {
-    static string Grid(int n)
-    {
-      var text = new StringBuilder("o grid\n");
-      for (int j = 0; j <= n; j++)
-        for (int i = 0; i <= n; i++)
-          text.AppendLine($"v {i} {j} 0");
-      for (int j = 0; j < n; j++)
-        for (int i = 0; i < n; i++)
-          text.AppendLine($"f {j * (n + 1) + i + 1} {j * (n + 1) + i + 2} {(j + 1) * (n + 1) + i + 2} {(j + 1) * (n + 1) + i + 1}");
-      return text.ToString();
-    }
-
     static string Xdotool(string arguments)
     {
       using (Process xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
