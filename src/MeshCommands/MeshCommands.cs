@@ -253,7 +253,7 @@ namespace MeshCommands
         healTolerance = doc.ModelAbsoluteTolerance;
       healTolerance *= 100;
       healTolerance = Math.Min(healTolerance, 1e-3);
-      healTolerance = Math.Max(healTolerance, 2.3283064365386963E-10);
+      healTolerance = Math.Max(healTolerance, RhinoMath.ZeroTolerance);
 
       var healedCopy = mesh.DuplicateMesh();
       if (!healedCopy.HealNakedEdges(healTolerance) || !healedCopy.IsValid)

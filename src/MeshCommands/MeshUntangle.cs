@@ -203,7 +203,7 @@ namespace MeshCommands
       Dictionary<int,HashSet<int>> dict = new Dictionary<int,HashSet<int>>();
       HashSet<HashSet<int>> sets = new HashSet<HashSet<int>>();
       {
-        rtree.SearchOverlaps(1.0 / (4.0 * (1 << 30)), delegate (object o, RTreeEventArgs args)
+        rtree.SearchOverlaps(RhinoMath.ZeroTolerance, delegate (object o, RTreeEventArgs args)
         {
           int a = args.Id, b = args.IdB;
           // have the first always the lower index

@@ -129,7 +129,7 @@ namespace MeshCommands
       // This sets the scale. The smallest edge is what the resolution estimate is read off.
       m_step = FindSmallEdge(m_working, 0.01);
       if (m_step <= 0d)
-        m_step = Math.Max(m_tolerance, 2.32830644e-10); // empty mesh, or all edges degenerate
+        m_step = Math.Max(m_tolerance, RhinoMath.ZeroTolerance); // empty mesh, or all edges degenerate
 
       m_search_radius = m_step;
       m_align_distance = Math.Min(m_step, m_budget);
@@ -967,7 +967,7 @@ namespace MeshCommands
       }
 
       double volume = Math.Abs(before.Volume);
-      if (volume > 2.32830644e-10)
+      if (volume > RhinoMath.ZeroTolerance)
         score += W_VOLUME * Math.Abs(Math.Abs(state.Volume) - volume) / volume;
 
       if (budget > 0d)
@@ -1063,7 +1063,7 @@ namespace MeshCommands
       double diagonal = mesh.GetBoundingBox(true).Diagonal.Length;
 
       double budget = small_edge > 0d ? small_edge * 4d : diagonal * 0.001;
-      double floor = Math.Max(tolerance * 10d, 2.32830644e-10);
+      double floor = Math.Max(tolerance * 10d, RhinoMath.ZeroTolerance);
       if (budget < floor)
         budget = floor;
 
@@ -1114,7 +1114,7 @@ namespace MeshCommands
 
       // Degenerate edges can be exactly zero, and zero would make the budget zero and the
       // alignment do nothing, silently.
-      while (value <= 2.32830644e-10 && index < count - 1)
+      while (value <= RhinoMath.ZeroTolerance && index < count - 1)
         value = lengths[++index];
 
       return value;
