@@ -50,7 +50,6 @@ namespace MeshCommands
       {
         return Result.Cancel;
       }
-      int count = go.ObjectCount;
       ObjRef objRef = go.Object(0);
       Mesh m = objRef.Mesh().DuplicateMesh();
       m_doc.Objects.Delete(objRef, true);

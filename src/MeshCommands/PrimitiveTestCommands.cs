@@ -241,7 +241,6 @@ namespace MeshCommands
     protected override void UpdateVertexColors(RhinoObject obj, Mesh[] meshes)
     {
       var tag = GetMappingTag(obj.RuntimeSerialNumber);
-      var testStyles = _runningMode;
 
       var colorDict = GetDefault(_runningMode);
       for (int i = 0; i < meshes.Length; i++)
@@ -254,7 +253,7 @@ namespace MeshCommands
         var vals = m.ComputeAutoCreaseInformation();
         for (int j = 0; j < m.Vertices.Count; j++)
         {
-          var tVal = (Rhino.PrivateMeshCommands.MeshTypes.LogicVertexType)(vals[j] & (int)testStyles);
+          var tVal = (Rhino.PrivateMeshCommands.MeshTypes.LogicVertexType)(vals[j] & (int)_runningMode);
           Color lookupColor;
           if (!colorDict.TryGetValue(tVal, out lookupColor))
             lookupColor = colorDict[Rhino.PrivateMeshCommands.MeshTypes.LogicVertexType.Unknown];

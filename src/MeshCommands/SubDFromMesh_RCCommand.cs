@@ -450,9 +450,9 @@ namespace MeshCommands
         m_output_types.Clear();
         m_output_type_cov.Clear();
         m_output_types.Add(OutputType.LimitSurfaceMesh);
-        m_output_type_cov.Add((string)Localization.LocalizeCommandOptionValue("Mesh", 31));
+        m_output_type_cov.Add(Localization.LocalizeCommandOptionValue("Mesh", 31));
         m_output_types.Add(OutputType.NurbsSurfaces);
-        m_output_type_cov.Add((string)Localization.LocalizeCommandOptionValue("Nurbs", 32));
+        m_output_type_cov.Add(Localization.LocalizeCommandOptionValue("Nurbs", 32));
 
         if (m_output_types.Count < 0)
           return m_gopt_output_type_optdex;

@@ -26,7 +26,7 @@ namespace MeshCommands
       using (var sha = new Rhino.FileIO.SHA1OpenNURBS())
         hash = sha.ComputeHash(File.ReadAllBytes(path));
 
-      var contentHash = (Rhino.FileIO.ContentHash)Rhino.FileIO.ContentHash.CreateFromFile(path);
+      var contentHash = Rhino.FileIO.ContentHash.CreateFromFile(path);
       var contentHash_sha1contenthash = contentHash.Sha1ContentHash;
       var contentHash_sha1namehash = contentHash.Sha1NameHash;
 

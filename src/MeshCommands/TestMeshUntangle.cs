@@ -96,8 +96,7 @@ namespace MeshCommands
     }
   }
 
-  [Rhino.Commands.
-    CommandStyle(Style.Hidden)]
+  [CommandStyle(Style.Hidden)]
   public class TestMeshUntangleCommand : Command
   {
     const string KEY_MAX_DISTANCE = "MeshUntangle.MaxDistance";
