@@ -55,8 +55,8 @@ namespace MeshCommands
 
       if (bbox.IsValid)
       {
-        var move = Transform.Scale(bbox.Center, 1.05);
-        bbox.Transform(move);
+        var xf = Transform.Scale(bbox.Center, 1.05);
+        bbox.Transform(xf);
       }
 
 
@@ -130,12 +130,12 @@ namespace MeshCommands
         tasks.Add(t);
       }
 
-      var getter = get_cancel.WaitAll(tasks.ToArray(), doc);
-      if (getter == Rhino.Commands.Result.Cancel)
+      var wait_result = get_cancel.WaitAll(tasks.ToArray(), doc);
+      if (wait_result == Rhino.Commands.Result.Cancel)
       {
         return get_cancel.CommandResult();
       }
-      var where_is_group_suspected = 0;
+      var num_groups = 0;
 
       bool[] was_a_split_made = new bool[getObject.ObjectCount];
       Guid[] src_object_id = new Guid[getObject.ObjectCount];
@@ -153,7 +153,7 @@ namespace MeshCommands
         src_object_id[i] = rhino_object.Id;
         if(rhino_object.GroupCount > 0)
         {
-          ++where_is_group_suspected;
+          ++num_groups;
         }
       }
 
@@ -182,7 +182,7 @@ namespace MeshCommands
           doc.Objects.Delete(src_object_id[i], false);
       }
 
-      if (where_is_group_suspected > 0)
+      if (num_groups > 0)
       {
         RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("There are groups among the objects to be split. Some objects might be grouped after splitting.", 41));
       }

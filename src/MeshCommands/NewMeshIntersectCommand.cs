@@ -140,13 +140,13 @@ namespace MeshCommands
         }));
       }
 
-      var getter = gs.WaitAll(tasks.ToArray(), doc);
-      if (getter == Rhino.Commands.Result.Cancel)
+      var wait_result = gs.WaitAll(tasks.ToArray(), doc);
+      if (wait_result == Rhino.Commands.Result.Cancel)
       {
         return gs.CommandResult();
       }
 
-      var milpdoc = doc.CreateDefaultAttributes();
+      var attributes = doc.CreateDefaultAttributes();
 
       int total = 0;
       foreach (var res in result_concurrent_bag)
@@ -156,7 +156,7 @@ namespace MeshCommands
         {
           for (int o = 0; o < curves.Length; o++)
           {
-            var id = doc.Objects.AddPolyline(curves[o], milpdoc);
+            var id = doc.Objects.AddPolyline(curves[o], attributes);
             if (id != Guid.Empty)
             {
               total++;
@@ -168,7 +168,7 @@ namespace MeshCommands
         var mesh = res.Item3;
         if (mesh != null)
         {
-          var id = doc.Objects.AddMesh(mesh, milpdoc);
+          var id = doc.Objects.AddMesh(mesh, attributes);
           if (id != Guid.Empty)
           {
             total++;
@@ -191,33 +191,33 @@ namespace MeshCommands
     )
     {
       meshes = null;
-      using (var meshet = new Rhino.Input.Custom.GetObject())
+      using (var go = new Rhino.Input.Custom.GetObject())
       {
-        meshet.ClearObjects();
-        meshet.GroupSelect = true;
-        meshet.EnablePreSelect(firstSet, true);
-        meshet.SubObjectSelect = false;
+        go.ClearObjects();
+        go.GroupSelect = true;
+        go.EnablePreSelect(firstSet, true);
+        go.SubObjectSelect = false;
         if (!firstSet)
         {
-          meshet.AlreadySelectedObjectSelect = false;
-          meshet.DeselectAllBeforePostSelect = false;
+          go.AlreadySelectedObjectSelect = false;
+          go.DeselectAllBeforePostSelect = false;
         }
-        meshet.GeometryFilter = ObjectType.Mesh | ObjectType.Brep | ObjectType.Extrusion | ObjectType.SubD | ObjectType.Surface;
-        meshet.SetCommandPrompt(prompt);
-        meshet.AppendAllOptions(resultIsOnlyMesh : true, supportsSplitBoundary : false);
+        go.GeometryFilter = ObjectType.Mesh | ObjectType.Brep | ObjectType.Extrusion | ObjectType.SubD | ObjectType.Surface;
+        go.SetCommandPrompt(prompt);
+        go.AppendAllOptions(resultIsOnlyMesh : true, supportsSplitBoundary : false);
         if (secondSetToggle != null)
-          meshet.AddOptionToggle(Localization.LocalizeCommandOptionName("SecondSet", 69), ref secondSetToggle);
+          go.AddOptionToggle(Localization.LocalizeCommandOptionName("SecondSet", 69), ref secondSetToggle);
 
         var result = (secondSetToggle == null)
-          ? meshet.AwaitResult(minimumCount)
-          : meshet.AwaitResult(() => (secondSetToggle.CurrentValue ? 1 : minimumCount), (_, __) => true);
+          ? go.AwaitResult(minimumCount)
+          : go.AwaitResult(() => (secondSetToggle.CurrentValue ? 1 : minimumCount), (_, __) => true);
         if (!result)
           return false;
 
-        meshes = new RhinoList<Mesh>(meshet.ObjectCount);
-        for (int i = 0; i < meshet.ObjectCount; i++)
+        meshes = new RhinoList<Mesh>(go.ObjectCount);
+        for (int i = 0; i < go.ObjectCount; i++)
         {
-          var ob = meshet.Object(i)?.Object();
+          var ob = go.Object(i)?.Object();
           if (ob != null)
           {
             var mesh = ob.ExtractMeshFromObject();

@@ -7,7 +7,7 @@ namespace MeshCommands
     {
         private IProgress<double> m_overall_view;
         private readonly double[] m_progress_amounts;
-        private readonly IProgress<double>[] progresses;
+        private readonly IProgress<double>[] m_progresses;
         private double m_total_progress;
         private volatile int m_ticks;
         private readonly int m_subtasks_amount;
@@ -25,13 +25,13 @@ namespace MeshCommands
             }
             m_overall_view = parent;
             m_progress_amounts = new double[subtasksAmount];
-            progresses = new IProgress<double>[subtasksAmount];
-            for (int i = 0; i < progresses.Length; i++)
+            m_progresses = new IProgress<double>[subtasksAmount];
+            for (int i = 0; i < m_progresses.Length; i++)
             {
-                progresses[i] = new InnerProgress(i, this);
+                m_progresses[i] = new InnerProgress(i, this);
             }
         }
-        public IProgress<double> this[int index] { get => progresses[index]; } 
+        public IProgress<double> this[int index] { get => m_progresses[index]; } 
         /// <summary>
         /// Atomically adds <paramref name="value"/> to <paramref name="location"/>
         /// and returns the new value.
@@ -39,35 +39,35 @@ namespace MeshCommands
         public static double InterlockedAdd(ref double location, double value)
         {
             double currentStateOfLocation = location,
-                   predictionOfLocationTransition, camputedValue;
+                   predictionOfLocationTransition, computedValue;
             do
             {
                 predictionOfLocationTransition = currentStateOfLocation;
-                camputedValue = predictionOfLocationTransition + value;
+                computedValue = predictionOfLocationTransition + value;
                 currentStateOfLocation =
                     System.Threading.Interlocked.CompareExchange(
-                        ref location, camputedValue, predictionOfLocationTransition
+                        ref location, computedValue, predictionOfLocationTransition
                         );
             }
             while (currentStateOfLocation != predictionOfLocationTransition);
 
-            return camputedValue;
+            return computedValue;
         }
-        private void InnerReportsHome(int m_index, double value)
+        private void InnerReportsHome(int index, double value)
         {
             int ticked = System.Threading.Interlocked.Increment(ref m_ticks);
             if (ticked % m_subtasks_amount > 0)
             {
                 //non-atomic read and write combination
-                double previous_value = m_progress_amounts[m_index];
-                m_progress_amounts[m_index] = value;
+                double previous_value = m_progress_amounts[index];
+                m_progress_amounts[index] = value;
                 double delta = value - previous_value;
                 //atomic read and write of total value
                 InterlockedAdd(ref m_total_progress, delta);
             }
             else
             {
-                m_progress_amounts[m_index] = value;
+                m_progress_amounts[index] = value;
 
                 //periodically recompute the total from all subtask amounts
                 double actualValue = 0.0;

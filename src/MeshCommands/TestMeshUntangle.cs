@@ -324,23 +324,23 @@ namespace MeshCommands
     static bool RunSessions(RhinoDoc doc, List<UntangleSession> sessions,
       Action<UntangleSession, CancellationToken, IProgress<double>> work)
     {
-      GetCancel both = new GetCancel();
-      both.ProgressReporting = true;
-      both.ProgressMessage = Localization.LocalizeString("Untangling meshes. Press ESC to stop.", 81);
+      GetCancel getCancel = new GetCancel();
+      getCancel.ProgressReporting = true;
+      getCancel.ProgressMessage = Localization.LocalizeString("Untangling meshes. Press ESC to stop.", 81);
       
-      ParallelProgressAdapter split = new ParallelProgressAdapter(both.Progress, sessions.Count);
+      ParallelProgressAdapter parallelProgress = new ParallelProgressAdapter(getCancel.Progress, sessions.Count);
 
       List<Task> tasks = new List<Task>();
       for (int i = 0; i < sessions.Count; i++)
       {
         UntangleSession session = sessions[i];
-        IProgress<double> progress = split[i];
+        IProgress<double> progress = parallelProgress[i];
 
         tasks.Add(Task.Run(() =>
         {
           try
           {
-            work(session, both.Token, progress);
+            work(session, getCancel.Token, progress);
           }
           catch (Exception ex)
           {
@@ -350,10 +350,10 @@ namespace MeshCommands
               Localization.LocalizeString("The repair failed: {0}", 82),
               ex.Message);
           }
-        }, both.Token));
+        }, getCancel.Token));
       }
 
-      bool finished = both.WaitAll(tasks.ToArray(), doc) != Result.Cancel;
+      bool finished = getCancel.WaitAll(tasks.ToArray(), doc) != Result.Cancel;
       doc.Views.Redraw();
       return finished;
     }
@@ -365,11 +365,11 @@ namespace MeshCommands
         WriteSummary(sessions);
 
         int againOption = -1, looserOption = -1, tighterOption = -1,
-          backOption = -1, budgetOption = -1, percentOption = -1;
-        double percent = 0;
+          backOption = -1, budgetOption = -1, chosenOption = -1;
+        double maxDistance = 0;
         GetResult rc;
 
-        OptionDouble percentValue = new OptionDouble(sessions[0].Budget, 0, 1E+12);
+        OptionDouble maxDistanceValue = new OptionDouble(sessions[0].Budget, 0, 1E+12);
         using (GetOption go = new GetOption())
         {
           go.SetCommandPrompt(Localization.LocalizeString(
@@ -387,15 +387,15 @@ namespace MeshCommands
           if (CanStepBack(sessions))
             backOption = go.AddOption(Localization.LocalizeCommandOptionName("Undo", 116));
 
-          budgetOption = go.AddOptionDouble(Localization.LocalizeCommandOptionName("MaxDistance", 117), ref percentValue);
+          budgetOption = go.AddOptionDouble(Localization.LocalizeCommandOptionName("MaxDistance", 117), ref maxDistanceValue);
 
           rc = go.Get();
           if (rc == GetResult.Option)
-            percentOption = go.OptionIndex();
+            chosenOption = go.OptionIndex();
 
-          percent = percentValue.CurrentValue;
+          maxDistance = maxDistanceValue.CurrentValue;
         }
-        percentValue.Dispose();
+        maxDistanceValue.Dispose();
 
         if (rc == GetResult.Nothing)
           return Result.Success;
@@ -403,7 +403,7 @@ namespace MeshCommands
         if (rc != GetResult.Option)
           return Result.Cancel;
 
-        if (percentOption == backOption)
+        if (chosenOption == backOption)
         {
           for (int i = 0; i < sessions.Count; i++)
             sessions[i].StepBack();
@@ -412,22 +412,22 @@ namespace MeshCommands
           continue;
         }
 
-        if (percentOption == looserOption)
+        if (chosenOption == looserOption)
           for (int i = 0; i < sessions.Count; i++)
             sessions[i].SetBudget(sessions[i].Budget * 2.0);
-        else if (percentOption == tighterOption)
+        else if (chosenOption == tighterOption)
           for (int i = 0; i < sessions.Count; i++)
             sessions[i].SetBudget(sessions[i].Budget * 0.5);
-        else if (percentOption == budgetOption)
+        else if (chosenOption == budgetOption)
         {
-          if (percent <= 0)
+          if (maxDistance <= 0)
             continue;
 
-          settings.MaxDistance = percent;
+          settings.MaxDistance = maxDistance;
           for (int i = 0; i < sessions.Count; i++)
-            sessions[i].SetBudget(percent);
+            sessions[i].SetBudget(maxDistance);
         }
-        else if (percentOption != againOption)
+        else if (chosenOption != againOption)
           continue;
 
         if (!RunSessions(doc, sessions, (session, cancel, progress) =>
@@ -552,11 +552,11 @@ namespace MeshCommands
 
         if (settings.KeepFragments)
         {
-          foreach (Mesh untangledMesh in session.Fragments)
+          foreach (Mesh fragment in session.Fragments)
           {
             ObjectAttributes fragmentAttributes = attributes.Duplicate();
             fragmentAttributes.ObjectId = Guid.NewGuid();
-            doc.Objects.AddMesh(untangledMesh, fragmentAttributes);
+            doc.Objects.AddMesh(fragment, fragmentAttributes);
             fragments++;
           }
         }

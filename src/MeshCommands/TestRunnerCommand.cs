@@ -58,8 +58,8 @@ namespace MeshCommands
         .Invoke(testrunner, null))
       .Root
       .Descendants("test-suite")
-      .Where(e => e.Attribute("type") is var fragment_attrib && fragment_attrib != null &&
-                  fragment_attrib.Value == "TestFixture");
+      .Where(e => e.Attribute("type") is var type_attrib && type_attrib != null &&
+                  type_attrib.Value == "TestFixture");
 
       using (var option_choices = new GetOption())
       {

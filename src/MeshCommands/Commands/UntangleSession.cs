@@ -496,8 +496,8 @@ namespace MeshCommands
         for (int round = 0; round < 12; round++)
         {
           bool[] selected;
-          int moved = SelectVertices(vertex_tree, regions, searchRadius, vertex_count, out selected);
-          if (moved < 3)
+          int selected_count = SelectVertices(vertex_tree, regions, searchRadius, vertex_count, out selected);
+          if (selected_count < 3)
           {
             // Too few vertices to work with: widen the search, up to 64 steps.
             double grown = searchRadius * 1.5;
@@ -622,8 +622,8 @@ namespace MeshCommands
       if (piece.FaceNormals.Count != faces)
         piece.FaceNormals.ComputeFaceNormals();
 
-      int step = Math.Min(11, faces);
-      int stride = Math.Max(1, faces / step);
+      int samples = Math.Min(11, faces);
+      int stride = Math.Max(1, faces / samples);
       int outside = 0;
       int inside = 0;
       for (int i = 0; i < faces; i += stride)
