@@ -31,7 +31,10 @@ namespace MeshCommands
       
 
       if (!getObject.AwaitResult())
+      {
+        getObject.Dispose();
         return Rhino.Commands.Result.Cancel;
+      }
 
 
       BoundingBox bbox = BoundingBox.Empty;
@@ -187,17 +190,18 @@ namespace MeshCommands
         RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("There are groups among the objects to be split. Some objects might be grouped after splitting.", 41));
       }
 
+      var split_count = was_a_split_made.Count(s => s);
       if(results.Count > 0)
       {
-        if (src_object_id.Length == 1)
+        if (split_count == 1)
         {
           RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("One mesh was split into a total of {0} meshes.", 42), results.Count);
         }
         else
         {
-          if (src_object_id.Length > 1)
+          if (split_count > 1)
           {
-            RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("{0} meshes were split into a total of {1} meshes.", 50), src_object_id.Length, results.Count);
+            RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("{0} meshes were split into a total of {1} meshes.", 50), split_count, results.Count);
           }
         }
       }

@@ -225,12 +225,13 @@ namespace MeshCommands
       if (num_groups > 0)
         RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("There are groups among the objects to be split. Some objects might be grouped after splitting.", 41));
 
+      var split_count = is_split.Count(s => s);
       if (results.Count > 0)
       {
-        if (guids.Length == 1)
+        if (split_count == 1)
           RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("One mesh was split into a total of {0} meshes.", 42), results.Count);
-        else if (guids.Length > 1)
-          RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("{0} meshes were split into a total of {1} meshes.", 50), guids.Length, results.Count);
+        else if (split_count > 1)
+          RhinoApp.WriteLine(Rhino.UI.Localization.LocalizeString("{0} meshes were split into a total of {1} meshes.", 50), split_count, results.Count);
       }
       else
       {
