@@ -103,7 +103,7 @@ namespace MeshCommands
 
             if (meshes[current].GetSelfIntersections(tolerance, out var polylines, (GetExtensions.CurrentCoplanarResult == Intersection.CoplanarResult.Internal), out var border_polylines, (GetExtensions.CurrentCoplanarResult == Intersection.CoplanarResult.Border), out Mesh coplanar, textLog, gs.Token, parallel_adapter[current]))
             {
-              result_concurrent_bag.Add(Tuple.Create(current, polylines, (Mesh)null));
+              result_concurrent_bag.Add(Tuple.Create(current, polylines, coplanar));
               result_concurrent_bag.Add(Tuple.Create(current, border_polylines, (Mesh)null));
             }
           });

@@ -19,11 +19,12 @@ namespace MeshCommands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var tolerance = GetExtensions.GetAdmendedTolerance(doc);
-            if (RequestMeshAndPulledCurves(doc, tolerance,
+            var rc = RequestMeshAndPulledCurves(doc, tolerance,
                 out Mesh mesh, out Rhino.DocObjects.ObjectAttributes obj_attributes,
-                out RhinoList<PolylineCurve> pulled_curves) == Result.Cancel)
+                out RhinoList<PolylineCurve> pulled_curves);
+            if (rc != Result.Nothing)
             {
-                return Result.Cancel;
+                return rc;
             }
             var text_log = Rhino.FileIO.TextLog.NewCommandLine();
             GetCancel getCancel = new GetCancel

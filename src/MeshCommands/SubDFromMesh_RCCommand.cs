@@ -105,7 +105,7 @@ namespace MeshCommands
           if (go1.Result() == GetResult.Number)
           {
             // Current Display density was changed and we need to update its value
-            if (optionValue == 0)
+            if (optionInteger == null)
               continue; // Not using the integer option.
             if (optionValue_upperLimit <= 0)
               continue; // Not using the integer option.

@@ -36,6 +36,7 @@ namespace MeshCommands
                 return Result.Cancel;
             var gt = new GetObject { GeometryFilter = Rhino.DocObjects.ObjectType.Mesh };
             gt.SetCommandPrompt("Split");
+            gt.Get();
             if (gt.CommandResult() != Result.Success)
                 return Result.Cancel;
 

@@ -20,8 +20,9 @@ namespace MeshCommands
             Mesh mesh;
             ObjectAttributes attributes;
             Rhino.Collections.RhinoList<PolylineCurve> pulled_curves_list;
-            if (NewSplitMeshWithCurveCommand.RequestMeshAndPulledCurves(doc, tolerance, out mesh, out attributes, out pulled_curves_list) == Result.Cancel)
-                return Result.Cancel;
+            var rc = NewSplitMeshWithCurveCommand.RequestMeshAndPulledCurves(doc, tolerance, out mesh, out attributes, out pulled_curves_list);
+            if (rc != Result.Nothing)
+                return rc;
             
             for(int i=0;i< pulled_curves_list.Count; i++)
                 doc.Objects.AddCurve(pulled_curves_list[i]);

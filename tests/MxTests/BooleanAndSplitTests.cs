@@ -94,7 +94,7 @@ namespace MxTests
       // a clean-up may be split and cut as well, and the cutters after it keep their own clean-up.
       Import(ObjBox("D", 5, 0, 0, 6, 1, 1, 6) + "o K\nv 4.5 0.45 0.5\nv 6.5 0.6 0.5\nl 295 296\n" +
         "o bad\nv 8 0 0\nv 9 0 0\nv 8 1 0\nv 9 .0002 0\nf 297 298 299\nf 298 300 299\n");
-      StringAssert.Contains("2 meshes were split into a total of 2 meshes.", Run("MeshSplit D bad _Enter bad K _Enter"));
+      StringAssert.Contains("One mesh was split into a total of 2 meshes.", Run("MeshSplit D bad _Enter bad K _Enter"));
     }
 
     [Test]
@@ -125,8 +125,9 @@ namespace MxTests
         for (int j = 0; j < 2; j++)
           text.AppendLine(string.Format("f {0} {1} {2} {3}", i * 3 + j + 1, i * 3 + j + 4, i * 3 + j + 5, i * 3 + j + 2));
       Import(text.ToString());
-      StringAssert.Contains("One mesh was split into a total of 3 meshes.", Run("MeshSelfSplit F _Enter"));
-      CollectionAssert.AreEquivalent(new[] { "F faces=8 open", "F faces=8 open", "F faces=24 open" }, Meshes(Run("List")));
+      Import(ObjBox("B", 10, 0, 0, 11, 1, 1));
+      StringAssert.Contains("One mesh was split into a total of 3 meshes.", Run("MeshSelfSplit F B _Enter"));
+      CollectionAssert.AreEquivalent(new[] { "B faces=6 closed", "F faces=8 open", "F faces=8 open", "F faces=24 open" }, Meshes(Run("List")));
     }
 
     [Test]
@@ -155,12 +156,12 @@ namespace MxTests
     }
 
     [Test]
-    public void TestRemoveJustBeforeMeshSplitAsksOnlyForTheSplitter()
+    public void TestRemoveJustBeforeMeshSplitAsksForTheSplitterAndTheMeshToSplit()
     {
       Import(ObjBox("C", 0, 0, 0, 1, 1, 1));
-      string output = Run("TestRemoveJustBeforeMeshSplit C List");
+      string output = Run("TestRemoveJustBeforeMeshSplit C C List");
       StringAssert.Contains("Splitter: C", output);
-      StringAssert.DoesNotContain("Split:", output);
+      StringAssert.Contains("Split: C", output);
       StringAssert.Contains("Command: List", output);
     }
   }

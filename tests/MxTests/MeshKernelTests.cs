@@ -49,8 +49,9 @@ namespace MxTests
     public void MeshSplitNon2ManifoldsSplitsThreeFacesOnOneEdge()
     {
       Import("o fin\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv -1 1 0\nv -1 0 0\nv 0 1 1\nv 0 0 1\nf 1 2 3 4\nf 1 4 5 6\nf 1 4 7 8\n");
-      StringAssert.Contains("One mesh was split into a total of 3 meshes.", Run("MeshSplitNon2Manifolds DiscardUnsplitMeshes=Yes fin _Enter"));
-      Assert.That(All(ObjectType.Mesh).Select(o => ((Mesh)o.Geometry).Faces.Count), Is.EqualTo(new[] { 1, 1, 1 }));
+      Import(ObjBox("box", 3, 0, 0, 4, 1, 1));
+      StringAssert.Contains("One mesh was split into a total of 3 meshes.", Run("MeshSplitNon2Manifolds DiscardUnsplitMeshes=Yes fin box _Enter"));
+      Assert.That(All(ObjectType.Mesh).Select(o => ((Mesh)o.Geometry).Faces.Count), Is.EqualTo(new[] { 6, 1, 1, 1 }));
     }
 
     [Test]
@@ -168,6 +169,11 @@ namespace MxTests
       Assert.That(Curves().Count, Is.EqualTo(3 * plain + 1));
       Assert.That(Curves().Single(c => c.Contains(Point3d.Origin)).IsClosed);
       Run("MeshIntersect CoplanarFaces=Polylines _Cancel");
+      // Two faces of one mesh that overlap in their plane.
+      Import("o lap\nv 5 0 0\nv 7 0 0\nv 7 2 0\nv 5 2 0\nv 6 1 0\nv 8 1 0\nv 8 3 0\nv 6 3 0\nf 1 2 3 4\nf 5 6 7 8\n");
+      Run("MeshSelfIntersect CoplanarFaces=Mesh lap _Enter");
+      Assert.That(All(ObjectType.Mesh).Count, Is.EqualTo(5), "the overlap of lap's faces");
+      Run("MeshSelfIntersect CoplanarFaces=Polylines _Cancel");
     }
 
     [Test]
