@@ -56,8 +56,8 @@ namespace MeshCommands
     private int m_level;
 
     public SubdObject()
-      : this(null, 1)
     {
+      m_level = 1;
     }
 
     public SubdObject(Mesh controlMesh, int level)
@@ -103,7 +103,9 @@ namespace MeshCommands
       {
         m_subdMesh = Mesh.CreateRefinedCatmullClarkMesh(m_controlMesh, null);
       }
-      e.Display.DrawMeshWires(m_subdMesh, Color.Gray);
+      if (m_subdMesh != null)
+        using (var material = new DisplayMaterial(Color.Gray))
+          e.Display.DrawMeshShaded(m_subdMesh, material);
     }
   }
 

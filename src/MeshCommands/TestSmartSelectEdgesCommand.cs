@@ -20,6 +20,7 @@ namespace MeshCommands
 
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
+      DisplayPipeline.DrawOverlay -= DisplayPipelineObjects;
       DisplayPipeline.DrawOverlay += DisplayPipelineObjects;
       TestSelectionExtensionsPreview.Instance.Enabled = true;
       doc.Views.Redraw();
@@ -48,7 +49,7 @@ namespace MeshCommands
     {
       get
       {
-        return (Keyboard.Modifiers & (Keys.Shift | Keys.Control)) != Keys.None;
+        return (Keyboard.Modifiers & (Keys.Shift | Keys.Control)) == (Keys.Shift | Keys.Control);
       }
     }
 

@@ -78,6 +78,13 @@ namespace MxTests
       System.Guid id = Doc.Objects.First().Id;
       Run("TestToSubD box _Enter");
       Assert.That(Doc.Objects.Single(), Is.InstanceOf<SubdObject>().And.Property("Id").EqualTo(id));
+      using (Bitmap picture = Doc.Views.ActiveView.CaptureToBitmap(new Size(800, 600)))
+      {
+        Point3d centre = Doc.Views.ActiveView.ActiveViewport.GetTransform(CoordinateSystem.World, CoordinateSystem.Screen) * new Point3d(0.5, 0.5, 0.5);
+        int shaded = Enumerable.Range(-5, 11).Sum(dx => Enumerable.Range(-5, 11).Select(dy => picture.GetPixel((int)centre.X + dx, (int)centre.Y + dy))
+          .Count(c => c.R == c.G && c.G == c.B && c.R < 130));
+        Assert.That(shaded, Is.EqualTo(121), "the refined surface shaded in grey, on a lighter background");
+      }
     }
 
     [Test]
@@ -120,7 +127,7 @@ namespace MxTests
     public void SubDFromMeshAddsLimitMeshesOrNurbsPatches()
     {
       Import(ObjBox("box", 0, 0, 0, 1, 1, 1));
-      Run("SubDFromMesh_RC box _Enter Creases=No Output=Mesh DisplayDensity=2 AddController=No _Enter");
+      Run("SubDFromMesh_RC box _Enter Creases=No Output=Mesh DisplayDensity=0 2 AddController=No _Enter");
       Run("SubDFromMesh_RC box _Enter Creases=Yes Output=Mesh DisplayDensity=1 AddController=No _Enter");
       StringAssert.Contains("Created 96 NURBS patches.", Run("SubDFromMesh_RC box _Enter Output=Nurbs DisplayDensity=2 _Enter"));
       Assert.That(Inside(MeshAt(1)), Is.EqualTo(98), "smooth: all of the 98 vertices inside");

@@ -277,6 +277,7 @@ namespace Rhino.DocObjects.Custom
   /// <summary>A mesh object whose drawing is the plug-in's own.</summary>
   public abstract class CustomMeshObject : MeshObject
   {
+    protected CustomMeshObject() : base(null) { }
     protected CustomMeshObject(Mesh mesh) : base(mesh) { }
 
     protected virtual void OnDraw(DrawEventArgs e) { }
