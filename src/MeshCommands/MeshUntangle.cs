@@ -277,6 +277,7 @@ namespace MeshCommands
           new_selfIntersections[i] = true;
         }, null);
       }
+      rtree.Dispose();
 
       int count_selfIntersections = 0;
       for (int i = 0; i < new_selfIntersections.Length; i++)

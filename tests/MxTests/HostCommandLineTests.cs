@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using NUnit.Framework;
 
 namespace MxTests
@@ -25,7 +27,9 @@ namespace MxTests
     [Test]
     public void TestBrabedorDotNetHashingFindsTheHashesCoincide()
     {
+      string[] before = Directory.GetFiles(Path.GetTempPath());
       string output = Run("TestBrabedorDotNetHashing");
+      CollectionAssert.IsEmpty(Directory.GetFiles(Path.GetTempPath()).Except(before), "the hashed file is deleted");
       StringAssert.Contains("Content hash bytes and OpenNURBS hasher bytes coincide.", output);
       StringAssert.Contains(".Net hash bytes and OpenNURBS hasher bytes coincide.", output);
       StringAssert.Contains("NameHash bytes and ContentHash.NameHash bytes coincide.", output);

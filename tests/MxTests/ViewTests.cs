@@ -58,6 +58,16 @@ namespace MxTests
       Xdotool($"mousemove {(int)over.X - corner.X} {(int)over.Y - corner.Y}");
       Assert.IsFalse(ridge_drawn(), "no ridge while no key is held");
       RhinoObject grid = Doc.Objects.Single();
+      Xdotool("keydown ctrl");
+      try
+      {
+        Thread.Sleep(500);
+        Assert.IsFalse(ridge_drawn(), "no ridge while Ctrl alone is held");
+      }
+      finally
+      {
+        Xdotool("keyup ctrl");
+      }
       Xdotool("keydown ctrl keydown shift");
       try
       {
@@ -117,6 +127,7 @@ namespace MxTests
       StringAssert.Contains("#Rhino version: " + Rhino.RhinoApp.Version.ToString(4), model);
       StringAssert.Contains("o mesh layer A\nv ", model);
       StringAssert.Contains("o polylinecurve layer B\nv -0.5 2.5 0\nv 4.5 1.5 0\nl 26 27", model);
+      CollectionAssert.AreEqual(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(Path.Combine(desktop, "MeshSplitReport.jpg")).Take(2), "a JPEG file");
       using (var picture = new Bitmap(Path.Combine(desktop, "MeshSplitReport.jpg")))
       {
         Assert.AreEqual(new Size(800, 600), picture.Size);

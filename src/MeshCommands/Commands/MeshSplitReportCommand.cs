@@ -90,8 +90,9 @@ namespace MeshCommands
             file.Notes.IsVisible = true;
             var desktop_path = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             file.Write(Path.Combine(desktop_path, "MeshSplitReport.3dm"), new File3dmWriteOptions());
-            var bitmap = doc.Views.ActiveView.CaptureToBitmap(new Size(800, 600));
-            bitmap.Save(Path.Combine(desktop_path, "MeshSplitReport.jpg"));
+            file.Dispose();
+            using (var bitmap = doc.Views.ActiveView.CaptureToBitmap(new Size(800, 600)))
+                bitmap.Save(Path.Combine(desktop_path, "MeshSplitReport.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
             if (RhinoApp.LicenseUserOrganization == "TelteRa")
             {
                 var yt_url = "https://tracker.example/youtrack/newIssue?project=RH&summary=MeshSplit%20report%20of%202022-04-19&description=Case%20is%20not%20working.%20Attaching%20image%20and%20file.&c=visible%20to%20Developers&c=Subsystem%20MeshSplit&c=Release%20target%208.x&c=Assignee%20jdoe";

@@ -15,7 +15,7 @@ namespace Rhino.FileIO
   /// Written as text: a line per layer, the notes between "notes" and "end notes", then each
   /// object as OBJ lines ("o" with its layer, "v", "f", "l").
   /// </summary>
-  public class File3dm
+  public class File3dm : IDisposable
   {
     public File3dmLayerTable AllLayers { get; } = new File3dmLayerTable();
     public File3dmObjectTable Objects { get; } = new File3dmObjectTable();
@@ -38,6 +38,8 @@ namespace Rhino.FileIO
       File.WriteAllText(path, text.ToString());
       return true;
     }
+
+    public void Dispose() { }
   }
 
   public class File3dmLayer
